@@ -3,25 +3,6 @@ using System;
 namespace EltaVex.Exceptions
 {
     /// <summary>
-    /// Base exception for all ZalroNix exceptions
-    /// </summary>
-    public class ZalroNixException : Exception
-    {
-        /// <summary>
-        /// Initializes a new instance of the ZalroNixException class
-        /// </summary>
-        /// <param name="message">The error message</param>
-        public ZalroNixException(string message) : base(message) { }
-
-        /// <summary>
-        /// Initializes a new instance of the ZalroNixException class
-        /// </summary>
-        /// <param name="message">The error message</param>
-        /// <param name="innerException">The inner exception</param>
-        public ZalroNixException(string message, Exception innerException) : base(message, innerException) { }
-    }
-
-    /// <summary>
     /// Exception thrown when connection issues occur with a device
     /// </summary>
     public class MacConnectionException : ZalroNixException

@@ -360,7 +360,7 @@ namespace X2Sdk.Devices
                 DeviceConnected?.Invoke();
                 
                 // Send host ready and wait for response (on background task now)
-                await _connection.HostReadyAsync(timeoutSeconds: 5);
+                await _connection.HostReadyAsync(retries: 5);
                 // The delay runs after HostReadyAsync completes and before Initialize is called.
                 await Task.Delay(500);
                 await Initialize();

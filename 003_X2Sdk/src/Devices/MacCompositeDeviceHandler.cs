@@ -1,6 +1,6 @@
 using Microsoft.Extensions.Logging;
 using System.Runtime.InteropServices;
-using MacBaseUnit;
+using static X2Sdk.Devices.MacBaseUnit;
 
 namespace X2Sdk.Devices;
 

@@ -623,16 +623,16 @@ namespace X2Sdk.Services
                 // Create Measurement object with required constructor parameters
                 var measurement = new Measurement(
                     id: Guid.NewGuid().ToString(),
-                    timestamp: DateTime.Now,
-                    measurementType: X2Sdk.Models.MeasurementType.Completed,
-                    title: "unknown",
-                    description: "Unknown Sensor",
-                    station: new Metadata("", "", ""), // Required parameters
-                    collaborators: new Metadata("", "", ""), // Required parameters
-                    conditions: new System.Collections.ObjectModel.Collection<NamedString>(),
+                    dateTime: DateTime.Now,
+                    type: X2Sdk.Models.MeasurementType.Completed,
+                    sensorKey: "unknown",
+                    sensorName: "Unknown Sensor",
+                    metadata: new Metadata("", "", ""), // Required parameters
+                    debugMetadata: new Metadata("", "", ""), // Required parameters
+                    settings: new System.Collections.ObjectModel.Collection<NamedString>(),
                     items: new System.Collections.ObjectModel.Collection<MeasurementItem>(),
-                    location: null,
-                    reference: null
+                    baseUnitContext: null,
+                    error: null
                 );
                 
                 // Update measurement status properties
