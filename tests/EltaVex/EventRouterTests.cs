@@ -9,16 +9,6 @@ public class EventRouterTests : IDisposable
 
     public void Dispose() => _router.Dispose();
 
-    internal static void WaitUntil(Func<bool> condition, int timeoutMs = 5000)
-    {
-        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
-            Thread.Sleep(10);
-        }
-    }
-
     [Fact]
     public void PublishedEventsReachHandlersOfTheirExactType()
     {
@@ -35,7 +25,7 @@ public class EventRouterTests : IDisposable
 
         _router.PublishEvent(new DeviceConnectedEvent("SN1", "BaseUnit"));
         _router.PublishEvent(new DeviceDisconnectedEvent("SN1", "unplugged"), EventPriority.High);
-        WaitUntil(() => _router.EventsDispatched == 2);
+        Wait.Until(() => _router.EventsDispatched == 2);
 
         Assert.Equal("SN1", Assert.Single(connected).DeviceId);
         Assert.Equal("unplugged", Assert.Single(removed).Reason);
@@ -60,7 +50,7 @@ public class EventRouterTests : IDisposable
         _router.Start();
 
         _router.PublishEvent(new MeasurementReceivedEvent("SN1", "data"));
-        WaitUntil(() => _router.EventsDispatched == 1);
+        Wait.Until(() => _router.EventsDispatched == 1);
 
         Assert.Equal(1, received);
         Assert.Equal(1, _router.EventsFailed);

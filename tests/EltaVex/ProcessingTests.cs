@@ -36,7 +36,7 @@ public class ProcessingTests : IDisposable
 
         Assert.True(_processor.EnqueueTask(good));
         Assert.True(_processor.EnqueueTask(bad));
-        EventRouterTests.WaitUntil(() => _processor.TasksProcessed + _processor.TasksFailed == 2);
+        Wait.Until(() => _processor.TasksProcessed + _processor.TasksFailed == 2);
 
         Assert.Equal("EltaVex-BackgroundProcessor", good.ThreadName);
         Assert.Same(good, Assert.Single(completed));
@@ -54,7 +54,7 @@ public class ProcessingTests : IDisposable
         Assert.True(_processor.EnqueueTask(new RecordingTask(() => throw new OperationCanceledException())));
         var marker = new RecordingTask(() => { });
         _processor.EnqueueTask(marker);
-        EventRouterTests.WaitUntil(() => _processor.TasksProcessed == 1);
+        Wait.Until(() => _processor.TasksProcessed == 1);
         Assert.Equal(0, _processor.TasksFailed);
 
         _processor.Stop();
@@ -78,7 +78,7 @@ public class ProcessingTests : IDisposable
         Assert.True(queue.EnqueueFile("/probestate/probestate.xml", FileProcessingPriority.Low,
             (Action<string, CancellationToken>)((_, _) => throw new FormatException("bad xml"))));
         Assert.False(queue.EnqueueFile("", FileProcessingPriority.Normal, (Action<string, CancellationToken>)((_, _) => { })));
-        EventRouterTests.WaitUntil(() => queue.TotalFilesProcessed + queue.TotalFilesFailed == 2);
+        Wait.Until(() => queue.TotalFilesProcessed + queue.TotalFilesFailed == 2);
 
         Assert.Equal("EltaVex-BackgroundProcessor", thread);
         var done = Assert.Single(processed);

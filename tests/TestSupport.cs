@@ -1,0 +1,94 @@
+using System.Runtime.InteropServices;
+
+namespace X2ExcelExport.Tests;
+
+internal static class Wait
+{
+    public static void Until(Func<bool> condition, int timeoutMs = 5000)
+    {
+        var deadline = DateTime.UtcNow.AddMilliseconds(timeoutMs);
+        while (!condition())
+        {
+            Assert.True(DateTime.UtcNow < deadline, "condition not met in time");
+            Thread.Sleep(10);
+        }
+    }
+
+    public static async Task<T> For<T>(Task<T> task, int timeoutMs = 30000)
+    {
+        Assert.Same(task, await Task.WhenAny(task, Task.Delay(timeoutMs)));
+        // Leave the thread that completed the task, which may be raising an event still.
+        await Task.Yield();
+        return await task;
+    }
+}
+
+/// <summary>
+/// Tests that load the native stand-ins share its per-process state, so they run one at a time.
+/// </summary>
+[CollectionDefinition(Name, DisableParallelization = true)]
+public class DeviceCollection
+{
+    public const string Name = "Device stand-in";
+}
+
+/// <summary>
+/// A temporary copy of the sample unit in stubs/usb/device, plugged in through X2_DEVICE_DIR.
+/// </summary>
+internal sealed class DeviceFolder : IDisposable
+{
+    // The native side reads the C environment, which Environment.SetEnvironmentVariable leaves alone.
+    [DllImport("libc", EntryPoint = "setenv")]
+    private static extern int SetEnv(string name, string value, int overwrite);
+
+    [DllImport("libc", EntryPoint = "unsetenv")]
+    private static extern int UnsetEnv(string name);
+
+    public static readonly string RepositoryRoot = FindRoot();
+
+    public string Path { get; }
+
+    public DeviceFolder(bool withAsyncFiles = true)
+    {
+        Path = Directory.CreateTempSubdirectory("x2-unit-").FullName;
+        var sample = System.IO.Path.Combine(RepositoryRoot, "stubs", "usb", "device");
+        foreach (var file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
+        {
+            var relative = System.IO.Path.GetRelativePath(sample, file);
+            if (!withAsyncFiles && relative.StartsWith("async"))
+                continue;
+            var target = System.IO.Path.Combine(Path, relative);
+            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target)!);
+            File.Copy(file, target);
+        }
+        Plug();
+    }
+
+    public void Plug() => SetEnv("X2_DEVICE_DIR", Path, 1);
+
+    public static void Unplug() => UnsetEnv("X2_DEVICE_DIR");
+
+    /// <summary>Puts a file in place whole, so the unit never sends it half written.</summary>
+    public void Drop(string relativePath, string content)
+    {
+        var target = System.IO.Path.Combine(Path, relativePath);
+        Directory.CreateDirectory(System.IO.Path.GetDirectoryName(target)!);
+        var staging = System.IO.Path.Combine(Path, Guid.NewGuid().ToString("N"));
+        File.WriteAllText(staging, content);
+        File.Move(staging, target, overwrite: true);
+    }
+
+    public void Dispose()
+    {
+        Unplug();
+        Directory.Delete(Path, recursive: true);
+    }
+
+    private static string FindRoot()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!File.Exists(System.IO.Path.Combine(dir.FullName, "X2ExcelExport.slnx")))
+            dir = dir.Parent!;
+        return dir.FullName;
+    }
+}
