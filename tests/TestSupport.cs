@@ -1,4 +1,5 @@
 using System.Runtime.InteropServices;
+using System.Text.Json.Nodes;
 
 namespace X2ExcelExport.Tests;
 
@@ -24,12 +25,13 @@ internal static class Wait
 }
 
 /// <summary>
-/// Tests that load the native stand-ins share its per-process state, so they run one at a time.
+/// Tests that use the stand-ins share their per-process state (the native unit, the environment),
+/// so they run one at a time.
 /// </summary>
 [CollectionDefinition(Name, DisableParallelization = true)]
-public class DeviceCollection
+public class StandInCollection
 {
-    public const string Name = "Device stand-in";
+    public const string Name = "Stand-ins";
 }
 
 /// <summary>
@@ -90,5 +92,46 @@ internal sealed class DeviceFolder : IDisposable
         while (!File.Exists(System.IO.Path.Combine(dir.FullName, "X2ExcelExport.slnx")))
             dir = dir.Parent!;
         return dir.FullName;
+    }
+}
+
+/// <summary>
+/// Excel's state for the osascript stand-in: a temporary copy of stubs/excel/workbooks.json.
+/// </summary>
+internal sealed class ExcelState : IDisposable
+{
+    static ExcelState()
+    {
+        var stubs = System.IO.Path.Combine(DeviceFolder.RepositoryRoot, "stubs", "excel");
+        Environment.SetEnvironmentVariable("PATH", stubs + System.IO.Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    public string Path { get; } = System.IO.Path.GetTempFileName();
+
+    public ExcelState()
+    {
+        File.Copy(System.IO.Path.Combine(DeviceFolder.RepositoryRoot, "stubs", "excel", "workbooks.json"), Path, overwrite: true);
+        Environment.SetEnvironmentVariable("EXCEL_STATE", Path);
+    }
+
+    public JsonNode Read() => JsonNode.Parse(File.ReadAllText(Path))!;
+
+    public void Change(Action<JsonNode> change)
+    {
+        var state = Read();
+        change(state);
+        File.WriteAllText(Path, state.ToJsonString());
+    }
+
+    public JsonNode Workbook(JsonNode state, string name) =>
+        state["workbooks"]!.AsArray().First(b => (string?)b!["name"] == name)!;
+
+    public string? Cell(string workbook, string sheet, string address) =>
+        (string?)Workbook(Read(), workbook)["sheets"]![sheet]![address];
+
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("EXCEL_STATE", null);
+        File.Delete(Path);
     }
 }

@@ -5,7 +5,7 @@ using X2Sdk.X2;
 
 namespace X2ExcelExport.Tests.Device;
 
-[Collection(DeviceCollection.Name)]
+[Collection(StandInCollection.Name)]
 public class MacBaseUnitTests
 {
     private const string ProbeState = "async/probestate/probestate.xml";

@@ -4,7 +4,7 @@ using X2Sdk.X2;
 
 namespace X2ExcelExport.Tests.Device;
 
-[Collection(DeviceCollection.Name)]
+[Collection(StandInCollection.Name)]
 public class MacX2CommandsTests
 {
     [Fact]

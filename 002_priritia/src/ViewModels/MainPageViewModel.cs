@@ -1070,8 +1070,8 @@ public class MainPageViewModel : INotifyPropertyChanged
     /// <summary>
     /// Rebuilds the shown values from a full measurement. It clears every pair, sets type and
     /// status, then fills pairs from the items by lowercased key and ignores unknown keys. Every
-    /// type marks the measurement active. For example, Measure shows "Measuring...", and any other
-    /// type X that is not MeasureFinished shows "Measurement: X".
+    /// type marks the measurement active. For example, Progressed shows "Measuring...", and any other
+    /// type X that is not Completed shows "Measurement: X".
     /// </summary>
     private void UpdateMeasurementPropertiesFromObject(Measurement measurement)
     {
@@ -1080,12 +1080,12 @@ public class MainPageViewModel : INotifyPropertyChanged
 
         // Update measurement type and status
         _measurementType = measurement.Type.ToString();
-        if (measurement.Type == X2Sdk.Models.MeasurementType.Measure) // 1
+        if (measurement.Type == X2Sdk.Models.MeasurementType.Progressed) // 1
         {
             _measurementStatus = "Measuring...";
             _hasActiveMeasurement = true;
         }
-        else if (measurement.Type == X2Sdk.Models.MeasurementType.MeasureFinished) // 2
+        else if (measurement.Type == X2Sdk.Models.MeasurementType.Completed) // 2
         {
             _measurementStatus = "Measurement completed";
             _hasActiveMeasurement = true;

@@ -7,6 +7,7 @@ namespace X2Sdk.Models
     {
         Template = 0,
         Progressed = 1,
-        Completed = 2
+        Completed = 2,
+        Single = 3
     }
 }

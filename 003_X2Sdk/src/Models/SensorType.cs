@@ -6,6 +6,7 @@ namespace X2Sdk.Models
     public enum SensorType
     {
         Intermittent = 0,
-        Continuous = 1
+        Continuous = 1,
+        OtherOrUnknown = 2
     }
 }

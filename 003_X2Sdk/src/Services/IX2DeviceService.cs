@@ -44,7 +44,15 @@ namespace X2Sdk.Services
         string ExposureTimeValue { get; }
         string ExposureTimeUnit { get; }
         string PulsesValue { get; }
+        string PulsesUnit { get; }
         string CurrentValue { get; }
+        string CurrentUnit { get; }
+        string VoltageValue { get; }
+        string VoltageUnit { get; }
+        string TemperatureValue { get; }
+        string TemperatureUnit { get; }
+        string FiltrationValue { get; }
+        string FiltrationUnit { get; }
         string MeasurementStatus { get; }
         string MeasurementType { get; }
         bool HasActiveMeasurement { get; }

@@ -62,7 +62,15 @@ namespace X2Sdk.Services
         private string _exposureTimeValue = string.Empty;
         private string _exposureTimeUnit = string.Empty;
         private string _pulsesValue = string.Empty;
+        private string _pulsesUnit = string.Empty;
         private string _currentValue = string.Empty;
+        private string _currentUnit = string.Empty;
+        private string _voltageValue = string.Empty;
+        private string _voltageUnit = string.Empty;
+        private string _temperatureValue = string.Empty;
+        private string _temperatureUnit = string.Empty;
+        private string _filtrationValue = string.Empty;
+        private string _filtrationUnit = string.Empty;
         private string _measurementStatus = string.Empty;
         private string _measurementType = string.Empty;
         private bool _hasActiveMeasurement = false;
@@ -444,6 +452,110 @@ namespace X2Sdk.Services
                 {
                     _currentValue = value;
                     OnPropertyChanged(nameof(CurrentValue));
+                }
+            }
+        }
+
+        public string PulsesUnit
+        {
+            get => _pulsesUnit;
+            private set
+            {
+                if (_pulsesUnit != value)
+                {
+                    _pulsesUnit = value;
+                    OnPropertyChanged(nameof(PulsesUnit));
+                }
+            }
+        }
+
+        public string CurrentUnit
+        {
+            get => _currentUnit;
+            private set
+            {
+                if (_currentUnit != value)
+                {
+                    _currentUnit = value;
+                    OnPropertyChanged(nameof(CurrentUnit));
+                }
+            }
+        }
+
+        public string VoltageValue
+        {
+            get => _voltageValue;
+            private set
+            {
+                if (_voltageValue != value)
+                {
+                    _voltageValue = value;
+                    OnPropertyChanged(nameof(VoltageValue));
+                }
+            }
+        }
+
+        public string VoltageUnit
+        {
+            get => _voltageUnit;
+            private set
+            {
+                if (_voltageUnit != value)
+                {
+                    _voltageUnit = value;
+                    OnPropertyChanged(nameof(VoltageUnit));
+                }
+            }
+        }
+
+        public string TemperatureValue
+        {
+            get => _temperatureValue;
+            private set
+            {
+                if (_temperatureValue != value)
+                {
+                    _temperatureValue = value;
+                    OnPropertyChanged(nameof(TemperatureValue));
+                }
+            }
+        }
+
+        public string TemperatureUnit
+        {
+            get => _temperatureUnit;
+            private set
+            {
+                if (_temperatureUnit != value)
+                {
+                    _temperatureUnit = value;
+                    OnPropertyChanged(nameof(TemperatureUnit));
+                }
+            }
+        }
+
+        public string FiltrationValue
+        {
+            get => _filtrationValue;
+            private set
+            {
+                if (_filtrationValue != value)
+                {
+                    _filtrationValue = value;
+                    OnPropertyChanged(nameof(FiltrationValue));
+                }
+            }
+        }
+
+        public string FiltrationUnit
+        {
+            get => _filtrationUnit;
+            private set
+            {
+                if (_filtrationUnit != value)
+                {
+                    _filtrationUnit = value;
+                    OnPropertyChanged(nameof(FiltrationUnit));
                 }
             }
         }

@@ -216,23 +216,24 @@ namespace priritia.Services.Excel
         /// <summary>
         /// Write data to Excel cell
         /// </summary>
-        public Task<bool> WriteToExcelAsync(string data, string? targetCell = null)
+        public async Task<bool> WriteToExcelAsync(string data, string? targetCell = null)
         {
             try
             {
                 if (!IsConnected)
                 {
-                    return Task.FromResult(false);
+                    return false;
                 }
 
                 var cellToWrite = targetCell ?? SelectedCell ?? "A1";
+                await _excelCommunicator.WriteDataToSpecificLocation(SelectedWorkbook ?? "", SelectedSheet ?? "", cellToWrite, new List<List<string>> { new List<string> { data } });
                 
-                return Task.FromResult(true);
+                return true;
             }
             catch (Exception ex)
             {
                 ErrorOccurred?.Invoke($"Failed to write to Excel: {ex.Message}");
-                return Task.FromResult(false);
+                return false;
             }
         }
 
