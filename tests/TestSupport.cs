@@ -15,6 +15,10 @@ internal static class Wait
         }
     }
 
+    /// <summary>Reads on the main thread, where the app changes its bound collections.</summary>
+    public static T OnMainThread<T>(Func<T> read) =>
+        Microsoft.Maui.ApplicationModel.MainThread.InvokeOnMainThreadAsync(read).GetAwaiter().GetResult();
+
     public static async Task<T> For<T>(Task<T> task, int timeoutMs = 30000)
     {
         Assert.Same(task, await Task.WhenAny(task, Task.Delay(timeoutMs)));
@@ -120,7 +124,8 @@ internal sealed class ExcelState : IDisposable
     {
         var state = Read();
         change(state);
-        File.WriteAllText(Path, state.ToJsonString());
+        File.WriteAllText(Path + ".new", state.ToJsonString());
+        File.Move(Path + ".new", Path, overwrite: true);
     }
 
     public JsonNode Workbook(JsonNode state, string name) =>

@@ -90,20 +90,22 @@ public class ExcelTests : IDisposable
 
         Assert.True(viewModel.IsExcelConnected);
         Assert.True(keepAlive.IsExcelConnected);
-        Assert.Equal(new[] { Book, "Calibration.xlsx" }, viewModel.WorkbookOptions);
+        Assert.Equal(new[] { Book, "Calibration.xlsx" }, Wait.OnMainThread(() => viewModel.WorkbookOptions.ToArray()));
         Assert.Equal(Book, viewModel.SelectedWorkbook);
-        Assert.Equal(new[] { "Sheet1", "Results", "Notes" }, viewModel.SheetOptions);
+        Assert.Equal(new[] { "Sheet1", "Results", "Notes" }, Wait.OnMainThread(() => viewModel.SheetOptions.ToArray()));
         Assert.Equal("Sheet1", viewModel.SelectedSheet);
         Assert.Equal("B3", viewModel.SelectedCell);
 
         Assert.True(await service.WriteToExcelAsync("note", "D7"));
         Assert.Equal("note", _excel.Cell(Book, "Sheet1", "D7"));
 
+        // The monitor's first poll, started by ConnectAsync, lands before the disconnect.
+        await Task.Delay(1000);
         await service.DisconnectAsync();
         Assert.False(service.IsConnected);
         Assert.False(keepAlive.IsExcelConnected);
-        Assert.Empty(viewModel.WorkbookOptions);
-        Assert.Empty(viewModel.SheetOptions);
+        Assert.Empty(Wait.OnMainThread(() => viewModel.WorkbookOptions.ToArray()));
+        Assert.Empty(Wait.OnMainThread(() => viewModel.SheetOptions.ToArray()));
         Assert.False(await service.WriteToExcelAsync("late", "D8"));
     }
 
