@@ -41,6 +41,7 @@ public partial class MainPage : ContentPage
     /// macBaseUnit is optional. The page runs with Excel features only when it is null.
     /// </summary>
     public MainPage(KeepAliveController keepAliveController, IExcelCommunicator excelCommunicator, MacExcelController macExcelController, MainPageViewModel viewModel, MacBaseUnit macBaseUnit = null)
+        : this(viewModel)
     {
         // Store reference to MacBaseUnit if provided
         this.macBaseUnit = macBaseUnit;
@@ -75,7 +76,7 @@ public partial class MainPage : ContentPage
             }
         }
 
-        InitializeComponent();
+        // InitializeComponent has run in the constructor chained above.
 
         // Set keep-alive controller in Excel communicator for connection tracking
         _excelCommunicator.SetKeepAliveController(_keepAliveController);

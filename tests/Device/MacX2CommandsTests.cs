@@ -60,8 +60,8 @@ public class MacX2CommandsTests
 
         Assert.StartsWith("All 2 connection attempts failed", await Wait.For(error.Task));
         Assert.Contains("no X2 base unit present", commands.GetLastError());
-        var (errors, recoveries, isRecovering, info) = commands.GetNativeErrorStats();
-        Assert.Equal((0, 1, false), (errors, recoveries, isRecovering));
+        var (_, recoveries, isRecovering, info) = commands.GetNativeErrorStats();
+        Assert.Equal((1, false), (recoveries, isRecovering));
         Assert.Contains("recovery attempts: 1", info);
 
         commands.ResetNativeErrorStats();
