@@ -52,15 +52,19 @@ internal sealed class DeviceFolder : IDisposable
 
     public static readonly string RepositoryRoot = FindRoot();
 
+    private static readonly string Sample = System.IO.Path.Combine(RepositoryRoot, "stubs", "usb", "device");
+
+    /// <summary>A file of the sample unit, e.g. "async/probestate/probestate.xml".</summary>
+    public static string SampleText(string relativePath) => File.ReadAllText(System.IO.Path.Combine(Sample, relativePath));
+
     public string Path { get; }
 
     public DeviceFolder(bool withAsyncFiles = true)
     {
         Path = Directory.CreateTempSubdirectory("x2-unit-").FullName;
-        var sample = System.IO.Path.Combine(RepositoryRoot, "stubs", "usb", "device");
-        foreach (var file in Directory.GetFiles(sample, "*", SearchOption.AllDirectories))
+        foreach (var file in Directory.GetFiles(Sample, "*", SearchOption.AllDirectories))
         {
-            var relative = System.IO.Path.GetRelativePath(sample, file);
+            var relative = System.IO.Path.GetRelativePath(Sample, file);
             if (!withAsyncFiles && relative.StartsWith("async"))
                 continue;
             var target = System.IO.Path.Combine(Path, relative);

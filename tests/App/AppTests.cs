@@ -41,7 +41,7 @@ public class AppTests : IDisposable
         _app = MauiProgram.CreateMauiApp();
         _page = Wait.OnMainThread(() => _app.Services.GetRequiredService<MainPage>());
         if (withSensor)
-            _unit!.Drop("async/probestate/probestate.xml", File.ReadAllText(Path.Combine(DeviceFolder.RepositoryRoot, "stubs", "usb", "device", "async", "probestate", "probestate.xml")));
+            _unit!.Drop("async/probestate/probestate.xml", DeviceFolder.SampleText("async/probestate/probestate.xml"));
         return _page;
     }
 
@@ -114,8 +114,7 @@ public class AppTests : IDisposable
         Assert.True(page.ViewModel.Excel.IsExportEnabled);
         await Task.Delay(2000);
 
-        _unit!.Drop("async/measurement/measurement.xml", File.ReadAllText(
-            Path.Combine(DeviceFolder.RepositoryRoot, "stubs", "usb", "device", "async", "measurement", "measurement.xml")));
+        _unit!.Drop("async/measurement/measurement.xml", DeviceFolder.SampleText("async/measurement/measurement.xml"));
         Wait.Until(() => View<Entry>("CellEntry").Text == "B4", 20000);
         Assert.Equal(("M-0001", "80.1"), (_excel.Cell(Book, "Sheet1", "B3"), _excel.Cell(Book, "Sheet1", "F3")));
 

@@ -37,16 +37,13 @@ public class DeviceExportTests : IDisposable
         _excel.Dispose();
     }
 
-    private static string Sample(string relativePath) =>
-        File.ReadAllText(Path.Combine(DeviceFolder.RepositoryRoot, "stubs", "usb", "device", relativePath));
-
     /// <summary>Connects the unit and lets the sensor's panel layout be cached.</summary>
     private async Task ConnectWithSensorAsync()
     {
         var sensor = new TaskCompletionSource<SensorState>();
         _baseUnit.SensorConnected += state => sensor.TrySetResult(state);
         _baseUnit.StartMonitoring();
-        _unit.Drop(ProbeStatePath, Sample(ProbeStatePath));
+        _unit.Drop(ProbeStatePath, DeviceFolder.SampleText(ProbeStatePath));
         await Wait.For(sensor.Task);
         await Task.Delay(2000);
     }
@@ -66,8 +63,8 @@ public class DeviceExportTests : IDisposable
         controller.SetExportEnabled(true);
         await ConnectWithSensorAsync();
 
-        _unit.Drop(MeasurementPath, Sample(MeasurementPath).Replace("type=\"Completed\"", "type=\"Progressed\""));
-        _unit.Drop(MeasurementPath, Sample(MeasurementPath));
+        _unit.Drop(MeasurementPath, DeviceFolder.SampleText(MeasurementPath).Replace("type=\"Completed\"", "type=\"Progressed\""));
+        _unit.Drop(MeasurementPath, DeviceFolder.SampleText(MeasurementPath));
 
         Assert.Equal("B4", moved.Take(new CancellationTokenSource(20000).Token));
         var row = new[] { "B", "C", "F", "G", "H", "I", "L", "M", "N" }.Select(c => _excel.Cell(Book, "Results", c + "3"));
@@ -75,7 +72,7 @@ public class DeviceExportTests : IDisposable
         Assert.Null(_excel.Cell(Book, "Results", "B4"));
 
         _excel.Change(state => state["editing"] = true);
-        _unit.Drop(MeasurementPath, Sample(MeasurementPath).Replace("M-0001", "M-0002"));
+        _unit.Drop(MeasurementPath, DeviceFolder.SampleText(MeasurementPath).Replace("M-0001", "M-0002"));
         Assert.Contains("cell B4", await Wait.For(failed.Task));
         Assert.Null(_excel.Cell(Book, "Results", "B4"));
         Assert.Empty(moved);
@@ -93,7 +90,7 @@ public class DeviceExportTests : IDisposable
         Assert.Equal(("Rf", "R/F Sensor", "Ready"), (viewModel.ProbeKey, viewModel.ProbeName, viewModel.ProbeReadyStatus));
         Assert.Equal("SN20261", viewModel.DeviceSerial);
 
-        _unit.Drop(MeasurementPath, Sample(MeasurementPath));
+        _unit.Drop(MeasurementPath, DeviceFolder.SampleText(MeasurementPath));
         Wait.Until(() => changed.Contains(nameof(MainPageViewModel.MeasurementStatus)), 10000);
         Assert.Equal(("80.12", "kV"), (viewModel.TubeVoltageValue, viewModel.TubeVoltageUnit));
         Assert.Equal(("254.37", "uGy"), (viewModel.DoseValue, viewModel.DoseUnit));

@@ -14,8 +14,8 @@ public class ExportTests : IDisposable
 
     public void Dispose() => _excel.Dispose();
 
-    internal static Measurement SampleMeasurement() => new MeasurementTranslator().Read(
-        File.ReadAllText(Path.Combine(DeviceFolder.RepositoryRoot, "stubs", "usb", "device", "async", "measurement", "measurement.xml")));
+    private static Measurement SampleMeasurement() =>
+        new MeasurementTranslator().Read(DeviceFolder.SampleText("async/measurement/measurement.xml"));
 
     private static Measurement MeasurementOf(string sensorKey, string items, string metadata = "") => new MeasurementTranslator().Read($"""
         <Measurement id="T-1" dateTime="2026-12-02T08:05:09" type="Completed" probeKey="{sensorKey}" probeName="Probe">
