@@ -85,6 +85,9 @@ public partial class MainPage : ContentPage
         WorkbookDropdown.SelectionChanged += OnWorkbookDropdownSelectionChanged;
         SheetDropdown.SelectionChanged += OnSheetDropdownSelectionChanged;
 
+        // Excel's active cell, read on connect and by "Get Active Cell", goes into the cell entry
+        _viewModel.Excel.ActiveCellChanged += OnCurrentCellChanged;
+
         // Set ViewModel as BindingContext AFTER InitializeComponent
         BindingContext = _viewModel;
 
@@ -759,6 +762,10 @@ public partial class MainPage : ContentPage
                 _macExcelController.ErrorOccurred -= OnExcelErrorOccurred;
                 _macExcelController.ExcelWriteFailed -= OnExcelWriteFailed;
                 _macExcelController.CurrentCellChanged -= OnCurrentCellChanged;
+            }
+            if (_viewModel?.Excel != null)
+            {
+                _viewModel.Excel.ActiveCellChanged -= OnCurrentCellChanged;
             }
             
             // Unsubscribe from dropdown events

@@ -60,12 +60,16 @@ public class AppTests : IDisposable
         Wait.Until(() => View<Label>("stationName").Text == "Mac");
         Assert.Matches(@"^\d\d:\d\d$", View<Label>("statusTime").Text);
         Assert.Same(page.ViewModel, page.BindingContext);
+        Assert.Equal("Device connected and initialized", View<Button>("DeviceHeaderButton").Text);
+
+        DeviceFolder.Unplug();
+        Wait.Until(() => View<Button>("DeviceHeaderButton").Text == "No instrmuent connected", 20000);
     }
 
     [Fact]
-    public void ConnectExcelFillsTheWorkbookDropdown()
+    public void ConnectExcelFillsTheWorkbookDropdownAndTheCellEntry()
     {
-        StartApp(withUnit: false);
+        var page = StartApp(withUnit: false);
 
         Click("ConnectExcelButton");
 
@@ -74,6 +78,12 @@ public class AppTests : IDisposable
         Assert.Equal(new[] { Book, "Calibration.xlsx" }, Wait.OnMainThread(() => workbooks.ItemsSource.Cast<string>().ToArray()));
         Assert.Equal(Book, workbooks.SelectedItem);
         Wait.Until(() => (string?)View<CustomDropdown>("SheetDropdown").SelectedItem == "Sheet1");
+        Wait.Until(() => Wait.OnMainThread(() => View<Entry>("CellEntry").Text) == "B3");
+
+        _excel.Change(state => _excel.Workbook(state, Book)["activeCell"] = "$E$9");
+        Click("GetActiveCellButton");
+        Wait.Until(() => Wait.OnMainThread(() => View<Entry>("CellEntry").Text) == "E9");
+        Assert.Equal("E9", page.ViewModel.Excel.SelectedCell);
     }
 
     [Fact]

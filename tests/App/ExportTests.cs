@@ -64,6 +64,20 @@ public class ExportTests : IDisposable
     }
 
     [Fact]
+    public async Task SerialsAfterTheHashLeaveTheClosingParenthesisOut()
+    {
+        var measurement = MeasurementOf("Rf", Item("Kvp", "kVp", "kV", "80", "2"),
+            "<Metadata key=\"BaseUnit\" name=\"Base Unit\" text=\"SR3128- 3003 (3003-000-especial-250520#SR3128)\" />"
+            + "<Metadata key=\"Sensor\" name=\"Sensor\" text=\"RF- 300 (300-000-250520#RF4711)\" />");
+
+        Assert.True(await new X2FormatService().ExportWithX2Format(measurement, Book, "Results", "A1", _communicator));
+        Assert.True(await new XIViewFormatService().ExportWithXiViewFormat(measurement, Book, "Notes", "A1", _communicator));
+
+        Assert.Equal("SR3128 / RF4711", _excel.Cell(Book, "Results", "G1"));
+        Assert.Equal("SR3128 / RF4711", _excel.Cell(Book, "Notes", "V1"));
+    }
+
+    [Fact]
     public async Task XiViewColumnsFollowTheSensorsColumnOrder()
     {
         Assert.True(await new XIViewFormatService().ExportWithXiViewFormat(SampleMeasurement(), Book, "Sheet1", "A10", _communicator));

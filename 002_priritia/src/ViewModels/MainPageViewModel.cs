@@ -1291,6 +1291,7 @@ public class MainPageViewModel : INotifyPropertyChanged
     /// </summary>
     public void OnMacBaseUnitDeviceConnected()
     {
+        IsUsbConnected = true;
         OnDeviceConnected();
     }
     
@@ -1301,6 +1302,7 @@ public class MainPageViewModel : INotifyPropertyChanged
     {
         // Passes a fixed reason, so the status text reads "Device disconnected: Device
         // disconnected".
+        IsUsbConnected = false;
         OnDeviceDisconnected("Device disconnected");
     }
 

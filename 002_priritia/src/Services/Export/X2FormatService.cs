@@ -274,7 +274,7 @@ namespace priritia.Services.Export
                     string[] parts = text.Split('#');
                     if (parts.Length > 1)
                     {
-                        return parts[1].Trim(); // The part after #
+                        return parts[1].Trim().TrimEnd(')'); // The part after #, without the closing )
                     }
                 }
 
