@@ -8,6 +8,10 @@
  * environment variable X2_DEVICE_DIR, read whenever it is needed and never changed. Unset, or
  * not a folder, means that no unit is plugged in. Files the host writes are kept in memory.
  *
+ * The unit's asynchronous files (0x020B/0x020C/0x020D) and the DeviceReady answer to HostReady go
+ * to the registered data callback. While none is registered they go, once the host has sent
+ * HostReady, onto the queue that x2_receive_frame reads, in the same order.
+ *
  * Frames to the host are six header bytes 00 00 00 len hi lo (len = payload length + 2,
  * hi lo = the command id) and then the payload, handed over at their real length.
  * Each request is logged as one line on stderr.
@@ -65,6 +69,7 @@ static pthread_once_t worker_once = PTHREAD_ONCE_INIT;
 static int connected;
 static int muted;
 static int ready_pending;
+static int host_ready;
 static int finds;
 static int consecutive_errors;
 static int recovery_attempts;
@@ -130,10 +135,17 @@ static void clear_queue(void)
     queue_tail = NULL;
 }
 
+/* To the callback, or without one onto the receive queue. */
 static void emit(data_callback_t cb, uint16_t command, const uint8_t *payload, int length)
 {
     uint8_t frame[FRAME_SIZE];
-    cb(frame, build_frame(frame, command, payload, length));
+    if (cb) {
+        cb(frame, build_frame(frame, command, payload, length));
+        return;
+    }
+    pthread_mutex_lock(&lock);
+    enqueue(command, payload, length);
+    pthread_mutex_unlock(&lock);
 }
 
 static uint8_t *read_whole_file(const char *path, size_t *size)
@@ -278,6 +290,7 @@ static void handle_command(const uint8_t *frame, int length)
     case 0x09:
         fprintf(stderr, "x2 stand-in: HostReady\n");
         ready_pending++;
+        host_ready = 1;
         break;
     case 0x13:
         muted = params_length > 0 && params[0] == 1;
@@ -385,11 +398,12 @@ static void *worker(void *unused)
         pthread_mutex_lock(&callback_lock);
         pthread_mutex_lock(&lock);
         data_callback_t cb = connected ? callback : NULL;
-        int ready = cb ? ready_pending : 0;
+        int deliver = connected && (callback || host_ready);
+        int ready = deliver ? ready_pending : 0;
         ready_pending -= ready;
         int quiet = muted;
         pthread_mutex_unlock(&lock);
-        if (cb) {
+        if (deliver) {
             for (; ready > 0; ready--)
                 emit(cb, CMD_DEVICE_READY, (const uint8_t *)"Device Ready", 12);
             if (!quiet)
@@ -507,6 +521,7 @@ void x2_cleanup_device(void)
     connected = 0;
     muted = 0;
     ready_pending = 0;
+    host_ready = 0;
     write_open = 0;
     sent_count = 0;
     clear_queue();

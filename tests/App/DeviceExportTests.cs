@@ -106,7 +106,7 @@ public class DeviceExportTests : IDisposable
     }
 
     [Fact]
-    public void SdkConnectionOpensReadsAFrameAndCloses()
+    public void SdkConnectionReadsFramesAndAsyncFilesAndCloses()
     {
         var connection = new MacSdkConnection();
         var received = new BlockingCollection<(string Name, byte[] Data)>();
@@ -123,6 +123,16 @@ public class DeviceExportTests : IDisposable
         Assert.Equal("unknown_async_file.xml", frame.Name);
         Assert.Equal((ushort)BuCommandIds.FileData, (ushort)(frame.Data[4] << 8 | frame.Data[5]));
         Assert.Contains("<metaInfo>", System.Text.Encoding.UTF8.GetString(frame.Data));
+
+        connection.WriteFile("HostReady", new ZalroNixFrameBuilder().BuildHostReadyFrame());
+        _unit.Drop(ProbeStatePath, DeviceFolder.SampleText(ProbeStatePath));
+        var text = "";
+        Wait.Until(() =>
+        {
+            while (received.TryTake(out var next))
+                text += System.Text.Encoding.UTF8.GetString(next.Data[6..]);
+            return text.Contains("<ProbeState key=\"Rf\" name=\"R/F Sensor\"");
+        }, 5000);
 
         connection.Close();
         Assert.False(connection.IsOpen);
