@@ -44,6 +44,8 @@ public class MacBaseUnitTests
             Assert.Equal(("M-0001", MeasurementType.Completed), (received.Id, received.Type));
             Assert.Equal(4, received.Items.Count);
             Wait.Until(() => connected.Any(s => s.Key == "Rf" && s.Status == SensorStatus.Ready), 10000);
+            Assert.Equal(("Rf", "R/F Sensor", true), (baseUnit.ActiveSensor.Key, baseUnit.ActiveSensor.Name, baseUnit.ActiveSensor.IsConnected));
+            Assert.Same(baseUnit.ActiveSensor, Assert.Single(baseUnit.Sensors));
 
             // The layout is cached once the sensor connects, so it no longer needs the unit's file.
             await Task.Delay(3000);
@@ -62,6 +64,7 @@ public class MacBaseUnitTests
             unit.Drop(ProbeState, ProbeStateXml("Rf", "Disconnected"));
             Assert.Equal("Rf", (await Wait.For(disconnectedSensor.Task)).Key);
             await Wait.For(cleared.Task);
+            Assert.Empty(baseUnit.Sensors);
 
             DeviceFolder.Unplug();
             await Wait.For(unitGone.Task);

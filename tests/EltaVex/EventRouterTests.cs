@@ -40,7 +40,7 @@ public class EventRouterTests : IDisposable
     }
 
     [Fact]
-    public void FailingHandlerIsCountedAndOthersStillRun()
+    public void FailingHandlerIsCountedOthersStillRunAndUnsubscribedHandlersStop()
     {
         var received = 0;
         Action<MeasurementReceivedEvent> failing = _ => throw new InvalidOperationException("handler");
@@ -54,6 +54,11 @@ public class EventRouterTests : IDisposable
 
         Assert.Equal(1, received);
         Assert.Equal(1, _router.EventsFailed);
+
+        _router.Unsubscribe(failing);
+        _router.PublishEvent(new MeasurementReceivedEvent("SN1", "data"));
+        Wait.Until(() => _router.EventsDispatched == 2);
+        Assert.Equal((2, 1L), (received, _router.EventsFailed));
         GC.KeepAlive(failing);
         GC.KeepAlive(counting);
     }

@@ -90,6 +90,7 @@ public class ProcessingTests : IDisposable
         Assert.Equal(2, stats.TotalEnqueued);
         Assert.Equal(1, stats.TotalProcessed);
         Assert.Equal(1, stats.TotalFailed);
+        Assert.Equal(0, stats.TotalPending);
         Assert.Equal(50.0, stats.SuccessRate);
 
         queue.Dispose();

@@ -25,7 +25,7 @@ public class DeviceServiceTests
     }
 
     [Fact]
-    public void ProbeStateAndMeasurementUpdateStateCountsAndNotifications()
+    public void ProbeStateAndMeasurementsAreReadIntoStateAndCounts()
     {
         var service = new X2DeviceService();
         var changed = new List<string?>();
@@ -33,20 +33,32 @@ public class DeviceServiceTests
         ((INotifyPropertyChanged)service).PropertyChanged += (_, e) => changed.Add(e.PropertyName);
         service.DeviceError += errors.Add;
 
-        service.HandleProbeStateData("/probestate/probestate.xml", "<ProbeState />");
+        service.HandleProbeStateData("/probestate/probestate.xml", DeviceFolder.SampleText("async/probestate/probestate.xml"));
         Assert.Equal(1, service.ProbeStateChanges);
-        Assert.Equal(("X2 Probe", "Ready"), (service.ProbeName, service.ProbeReadyStatus));
+        Assert.Equal(("Rf", "R/F Sensor", "Intermittent", "Ready"), (service.ProbeKey, service.ProbeName, service.ProbeType, service.ProbeReadyStatus));
         Assert.NotEqual("Never", service.LastSensorDataTimeText);
         Assert.Contains(nameof(service.LastSensorDataTimeText), changed);
 
-        service.HandleMeasurementData("/measurement/measurement.xml", "<Measurement />");
-        service.HandleMeasurementData("/measurement/measurement.xml", "<Measurement />");
+        var xml = DeviceFolder.SampleText("async/measurement/measurement.xml");
+        service.HandleMeasurementData("/measurement/measurement.xml", xml);
+        Assert.Equal(("Measurement completed", "Completed"), (service.MeasurementStatus, service.MeasurementType));
+        // A generic "Time" item gives way to "ExposureTime", whichever comes first.
+        service.HandleMeasurementData("/measurement/measurement.xml", xml.Replace("type=\"Completed\"", "type=\"Progressed\"")
+            .Replace("<Item key=\"ExposureTime\"", "<Item key=\"Time\" name=\"T\"><ScaledValue unit=\"s\"><Value digits=\"1\">9</Value></ScaledValue><UnscaledValue unit=\"s\" /></Item><Item key=\"ExposureTime\""));
         Assert.Empty(errors);
         Assert.Equal(2, service.MeasurementCount);
         Assert.Equal(2, service.SensorDataCount);
-        Assert.Equal("unknown", service.SensorData[0].SensorKey);
+        Assert.Equal(("M-0001", "Rf", 4), (service.SensorData[0].Id, service.SensorData[0].SensorKey, service.SensorData[0].Items.Count));
         Assert.True(service.HasValidSensorData);
-        Assert.Equal(("Active", "Survey"), (service.MeasurementStatus, service.MeasurementType));
-        Assert.Single(changed, nameof(service.MeasurementStatus));
+        Assert.Equal(("Measuring...", "Progressed"), (service.MeasurementStatus, service.MeasurementType));
+        Assert.Equal(("80.12", "kV"), (service.VoltageValue, service.VoltageUnit));
+        Assert.Equal(("254.37", "uGy"), (service.DoseValue, service.DoseUnit));
+        Assert.Equal(("102.5", "ms"), (service.ExposureTimeValue, service.ExposureTimeUnit));
+        Assert.Equal(("", ""), (service.EnergyValue, service.EnergyUnit));
+
+        service.HandleProbeStateData("/probestate/probestate.xml", "<ProbeState />");
+        Assert.Equal(2, service.ProbeStateChanges);
+        Assert.Equal("Rf", service.ProbeKey);
+        Assert.StartsWith("Probe state error", Assert.Single(errors));
     }
 }

@@ -152,15 +152,16 @@ public class DeviceEventRouter : IDisposable
     /// <param name="handler">Event handler</param>
     public void Unsubscribe<T>(Action<T> handler) where T : DeviceEvent
     {
-        // Handlers are never removed here; a handler stops receiving events only once it is
-        // collected.
         if (_disposed || handler == null)
             return;
 
         var eventType = typeof(T);
         if (_subscribers.TryGetValue(eventType, out var subscribers))
         {
-            _logger.LogDebug("Unsubscribe requested for event type: {EventType}", eventType.Name);
+            // Replace with the references to other handlers only
+            var remaining = new ConcurrentBag<WeakReference>(subscribers.Where(wr => !Equals(wr.Target, handler)));
+            _subscribers.TryUpdate(eventType, remaining, subscribers);
+            _logger.LogDebug("Unsubscribed from event type: {EventType}", eventType.Name);
         }
     }
 

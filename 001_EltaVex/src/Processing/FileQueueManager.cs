@@ -108,8 +108,8 @@ namespace EltaVex.Processing
 
             var item = new FileProcessingItem(filePath, priority, processor, context);
             var queue = _priorityQueues[priority];
-            // The item is kept in its priority queue while a separate task is handed to the
-            // background processor; execution follows that processor's FIFO order, not priority.
+            // The item waits in its priority queue until the task handed to the background
+            // processor takes it; execution follows that processor's FIFO order, not priority.
             queue.Enqueue(item);
             
             // The counter rises even if the background processor rejects the task below, whose
@@ -172,6 +172,8 @@ namespace EltaVex.Processing
         internal void ProcessFileItem(FileProcessingItem item, CancellationToken cancellationToken)
         {
             var startTime = DateTime.UtcNow;
+            // The processor runs tasks in FIFO order, so this item is the oldest of its priority
+            _priorityQueues[item.Priority].TryDequeue(out _);
 
             try
             {

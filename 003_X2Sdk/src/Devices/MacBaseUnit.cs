@@ -562,6 +562,17 @@ namespace X2Sdk.Devices
                     }
                     else if (state.Status != SensorStatus.Disconnected)
                     {
+                        // The sensor of this key is added or updated and becomes the active one
+                        var sensor = _sensors.Find(s => s.Key == state.Key);
+                        if (sensor == null)
+                        {
+                            sensor = new SensorInfo(state.Key, state.Name);
+                            _sensors.Add(sensor);
+                        }
+                        sensor.Name = state.Name;
+                        sensor.IsConnected = true;
+                        _activeSensor = sensor;
+
                         // Direct sensor identification - no merge processing
                         SensorConnected?.Invoke(state);
                         

@@ -1,9 +1,12 @@
 using Microsoft.Extensions.Logging;
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using System.Globalization;
 using System.Threading.Tasks;
 using X2Sdk.Models;
+using X2Sdk.Translators;
 
 namespace X2Sdk.Services
 {
@@ -14,6 +17,8 @@ namespace X2Sdk.Services
     {
         private readonly ILogger? _logger;
         private readonly ObservableCollection<Measurement> _sensorData;
+        private readonly SensorStateTranslator _stateTranslator = new SensorStateTranslator();
+        private readonly MeasurementTranslator _measurementTranslator = new MeasurementTranslator();
         private MetaInfo? _deviceMetaInfo;
         
         // Device state backing fields
@@ -717,35 +722,22 @@ namespace X2Sdk.Services
         }
 
         /// <summary>
-        /// Records a measurement, appends a new Measurement with a fresh GUID id to SensorData and
-        /// refreshes the status fields. Errors go to the log and DeviceError instead of being
-        /// thrown.
+        /// Records a measurement, appends the Measurement read from the XML to SensorData and
+        /// refreshes the status and value fields. Errors go to the log and DeviceError instead of
+        /// being thrown.
         /// </summary>
         public void HandleMeasurementData(string filePath, string xmlContent)
         {
             try
             {
-                // Count, timestamp and valid flag are set before the Measurement is built. If
-                // construction or the add throws, these stay advanced while SensorData and
+                // Count, timestamp and valid flag are set before the Measurement is read. If
+                // reading or the add throws, these stay advanced while SensorData and
                 // SensorDataCount do not change.
                 MeasurementCount++;
                 LastSensorDataTime = DateTime.Now;
                 HasValidSensorData = true;
                 
-                // Create Measurement object with required constructor parameters
-                var measurement = new Measurement(
-                    id: Guid.NewGuid().ToString(),
-                    dateTime: DateTime.Now,
-                    type: X2Sdk.Models.MeasurementType.Completed,
-                    sensorKey: "unknown",
-                    sensorName: "Unknown Sensor",
-                    metadata: new Metadata("", "", ""), // Required parameters
-                    debugMetadata: new Metadata("", "", ""), // Required parameters
-                    settings: new System.Collections.ObjectModel.Collection<NamedString>(),
-                    items: new System.Collections.ObjectModel.Collection<MeasurementItem>(),
-                    baseUnitContext: null,
-                    error: null
-                );
+                var measurement = _measurementTranslator.Read(xmlContent);
                 
                 // Update measurement status properties
                 UpdateMeasurementValues(measurement);
@@ -769,34 +761,77 @@ namespace X2Sdk.Services
         #region Private Methods
 
         /// <summary>
-        /// Status fields get fixed values whatever the measurement holds. After the first call,
-        /// later calls raise no PropertyChanged because nothing changes.
+        /// Status and type follow the measurement's type. Each value and unit pair takes the item
+        /// of its key; pairs without an item are blanked. A generic key (energy, time, filtration,
+        /// totalfiltration, kv, voltage) fills its pair only when no specific key does.
         /// </summary>
         private void UpdateMeasurementValues(Measurement measurement)
         {
-            // Set measurement status based on device state
-            MeasurementStatus = "Active";
-            MeasurementType = "Survey";
+            MeasurementStatus = measurement.Type switch
+            {
+                X2Sdk.Models.MeasurementType.Progressed => "Measuring...",
+                X2Sdk.Models.MeasurementType.Completed => "Measurement completed",
+                _ => $"Measurement: {measurement.Type}"
+            };
+            MeasurementType = measurement.Type.ToString();
             HasActiveMeasurement = true;
+
+            var pairs = new Dictionary<string, MeasuredValue>();
+            foreach (var item in measurement.Items)
+            {
+                if (item.ScaledValue == null)
+                    continue;
+                switch (item.Key.ToLowerInvariant())
+                {
+                    case "dose": pairs["Dose"] = item.ScaledValue; break;
+                    case "doserate": pairs["DoseRate"] = item.ScaledValue; break;
+                    case "meanenergy": pairs["Energy"] = item.ScaledValue; break;
+                    case "exposuretime": pairs["ExposureTime"] = item.ScaledValue; break;
+                    case "pulses": pairs["Pulses"] = item.ScaledValue; break;
+                    case "current": pairs["Current"] = item.ScaledValue; break;
+                    case "kvp": pairs["Voltage"] = item.ScaledValue; break;
+                    case "temperature": pairs["Temperature"] = item.ScaledValue; break;
+                    case "tf": pairs["Filtration"] = item.ScaledValue; break;
+                    case "energy": pairs.TryAdd("Energy", item.ScaledValue); break;
+                    case "time": pairs.TryAdd("ExposureTime", item.ScaledValue); break;
+                    case "filtration":
+                    case "totalfiltration": pairs.TryAdd("Filtration", item.ScaledValue); break;
+                    case "kv":
+                    case "voltage": pairs.TryAdd("Voltage", item.ScaledValue); break;
+                }
+            }
+
+            (DoseValue, DoseUnit) = PairOf(pairs, "Dose");
+            (DoseRateValue, DoseRateUnit) = PairOf(pairs, "DoseRate");
+            (EnergyValue, EnergyUnit) = PairOf(pairs, "Energy");
+            (ExposureTimeValue, ExposureTimeUnit) = PairOf(pairs, "ExposureTime");
+            (PulsesValue, PulsesUnit) = PairOf(pairs, "Pulses");
+            (CurrentValue, CurrentUnit) = PairOf(pairs, "Current");
+            (VoltageValue, VoltageUnit) = PairOf(pairs, "Voltage");
+            (TemperatureValue, TemperatureUnit) = PairOf(pairs, "Temperature");
+            (FiltrationValue, FiltrationUnit) = PairOf(pairs, "Filtration");
         }
 
         /// <summary>
-        /// Probe fields get fixed values. After the first call, repeated calls change nothing and
-        /// raise no notifications.
+        /// An item without a number shows "---" with its unit.
+        /// </summary>
+        private static (string Value, string Unit) PairOf(Dictionary<string, MeasuredValue> pairs, string name) =>
+            pairs.TryGetValue(name, out var value)
+                ? (value.Value?.ToString(CultureInfo.InvariantCulture) ?? "---", value.Unit ?? string.Empty)
+                : (string.Empty, string.Empty);
+
+        /// <summary>
+        /// Reads the probe state as MacBaseUnit does. Malformed XML throws to the caller's catch.
         /// </summary>
         private void ParseProbeStateXml(string xmlContent)
         {
-            try
-            {
-                ProbeKey = "default_probe";
-                ProbeName = "X2 Probe";
-                ProbeType = "Survey";
-                ProbeReadyStatus = "Ready";
-                SensorStatus = "Active";
-            }
-            catch (Exception)
-            {
-            }
+            var state = _stateTranslator.Read(xmlContent);
+            ProbeKey = state.Key;
+            ProbeName = state.Name;
+            ProbeType = state.Type.ToString();
+            // Any status other than Ready is shown as "Not Ready".
+            ProbeReadyStatus = state.Status == X2Sdk.Models.SensorStatus.Ready ? "Ready" : "Not Ready";
+            SensorStatus = state.Status.ToString();
         }
 
         /// <summary>
