@@ -42,7 +42,7 @@ public class DeviceServiceTests
         var xml = DeviceFolder.SampleText("async/measurement/measurement.xml");
         service.HandleMeasurementData("/measurement/measurement.xml", xml);
         Assert.Equal(("Measurement completed", "Completed"), (service.MeasurementStatus, service.MeasurementType));
-        // A generic "Time" item gives way to "ExposureTime", whichever comes first.
+        // A generic "Time" item placed before "ExposureTime" gives way to it.
         service.HandleMeasurementData("/measurement/measurement.xml", xml.Replace("type=\"Completed\"", "type=\"Progressed\"")
             .Replace("<Item key=\"ExposureTime\"", "<Item key=\"Time\" name=\"T\"><ScaledValue unit=\"s\"><Value digits=\"1\">9</Value></ScaledValue><UnscaledValue unit=\"s\" /></Item><Item key=\"ExposureTime\""));
         Assert.Empty(errors);

@@ -779,8 +779,6 @@ namespace X2Sdk.Services
             var pairs = new Dictionary<string, MeasuredValue>();
             foreach (var item in measurement.Items)
             {
-                if (item.ScaledValue == null)
-                    continue;
                 switch (item.Key.ToLowerInvariant())
                 {
                     case "dose": pairs["Dose"] = item.ScaledValue; break;
