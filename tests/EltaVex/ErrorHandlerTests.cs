@@ -100,6 +100,22 @@ public class ErrorHandlerTests
     }
 
     [Fact]
+    public async Task OccasionalFailuresAmongSuccessesLeaveTheBreakerClosed()
+    {
+        CircuitBreakerTrippedEventArgs? tripped = null;
+        _handler.CircuitBreakerTripped += (_, e) => tripped = e;
+
+        for (var call = 0; call < 6; call++)
+        {
+            var calls = 0;
+            Assert.Equal(2, await _handler.ExecuteWithRetryAsync("poll", () =>
+                ++calls == 1 ? throw new TimeoutException() : Task.FromResult(calls), FastRetries));
+        }
+
+        Assert.Null(tripped);
+    }
+
+    [Fact]
     public void ErrorsAreCategorizedByType()
     {
         Assert.Equal(ErrorCategory.Fatal, _handler.CategorizeError(new ArgumentNullException("x")));
@@ -118,7 +134,25 @@ public class ErrorHandlerTests
             _handler.ExecuteWithRetry<int>("sync", () => throw new InvalidOperationException("state"), FastRetries));
         Assert.IsType<InvalidOperationException>(error.InnerException);
 
+        // From a UI thread, blocked in the call, a retry delay must not wait for that thread.
+        int? result = null;
+        var ui = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new BlockedThreadContext());
+            var calls = 0;
+            result = _handler.ExecuteWithRetry("ui", () => ++calls == 1 ? throw new TimeoutException() : calls, FastRetries);
+        }) { IsBackground = true };
+        ui.Start();
+        Assert.True(ui.Join(5000));
+        Assert.Equal(2, result);
+
         _handler.Dispose();
         await Assert.ThrowsAsync<ObjectDisposedException>(() => _handler.ExecuteWithRetryAsync("sync", () => Task.FromResult(0)));
+    }
+
+    /// <summary>The context of a thread that is blocked, so work posted to it never runs.</summary>
+    private sealed class BlockedThreadContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object? state) { }
     }
 }

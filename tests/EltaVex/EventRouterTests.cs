@@ -64,6 +64,21 @@ public class EventRouterTests : IDisposable
     }
 
     [Fact]
+    public void InlineHandlersSubscribedWhileTheRouterRunsAllKeepReceiving()
+    {
+        var received = 0;
+        _router.Start();
+        for (var i = 0; i < 3000; i++)
+            _router.Subscribe<DeviceConnectedEvent>(_ => Interlocked.Increment(ref received));
+        GC.Collect();
+        GC.WaitForPendingFinalizers();
+
+        _router.PublishEvent(new DeviceConnectedEvent("SN1", "BaseUnit"));
+        Wait.Until(() => _router.EventsDispatched == 1);
+        Assert.Equal(3000, received);
+    }
+
+    [Fact]
     public void StoppedRouterCannotStartAgainAndDisposedRouterRefusesSubscriptions()
     {
         _router.Start();

@@ -47,7 +47,7 @@ public class ProcessingTests : IDisposable
     }
 
     [Fact]
-    public void CancelledTaskCountsAsNeitherAndStoppedProcessorRejectsWork()
+    public void CancelledTaskCountsAsNeitherAndStoppedProcessorRejectsWorkUntilStartedAgain()
     {
         Assert.False(_processor.EnqueueTask(new RecordingTask(() => { })));
         _processor.Start();
@@ -60,6 +60,10 @@ public class ProcessingTests : IDisposable
         _processor.Stop();
         Assert.False(_processor.IsRunning);
         Assert.False(_processor.EnqueueTask(new RecordingTask(() => { })));
+
+        _processor.Start();
+        Assert.True(_processor.EnqueueTask(new RecordingTask(() => { })));
+        Wait.Until(() => _processor.TasksProcessed == 2);
     }
 
     [Fact]

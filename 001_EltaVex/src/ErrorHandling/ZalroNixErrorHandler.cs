@@ -70,16 +70,19 @@ public class ZalroNixErrorHandler : IDisposable
         var circuitBreaker = GetOrCreateCircuitBreaker(operationName);
 
         // Check circuit breaker
-        if (circuitBreaker.State == CircuitBreakerStateEnum.Open)
+        lock (circuitBreaker)
         {
-            if (DateTime.UtcNow < circuitBreaker.NextAttemptTime)
+            if (circuitBreaker.State == CircuitBreakerStateEnum.Open)
             {
-                throw new CircuitBreakerOpenException($"Circuit breaker is open for operation: {operationName}");
+                if (DateTime.UtcNow < circuitBreaker.NextAttemptTime)
+                {
+                    throw new CircuitBreakerOpenException($"Circuit breaker is open for operation: {operationName}");
+                }
+
+                // Move to half-open state for testing
+                circuitBreaker.State = CircuitBreakerStateEnum.HalfOpen;
+                _logger.LogInformation("Circuit breaker moved to half-open state for operation: {OperationName}", operationName);
             }
-            
-            // Move to half-open state for testing
-            circuitBreaker.State = CircuitBreakerStateEnum.HalfOpen;
-            _logger.LogInformation("Circuit breaker moved to half-open state for operation: {OperationName}", operationName);
         }
 
         var attempt = 0;
@@ -97,12 +100,19 @@ public class ZalroNixErrorHandler : IDisposable
 
                 var result = await operation();
 
-                // Success - reset circuit breaker if it was in half-open state
-                if (circuitBreaker.State == CircuitBreakerStateEnum.HalfOpen)
+                // Success - close a half-open breaker, and clear the failures a closed one has counted
+                lock (circuitBreaker)
                 {
-                    circuitBreaker.State = CircuitBreakerStateEnum.Closed;
-                    circuitBreaker.FailureCount = 0;
-                    _logger.LogInformation("Circuit breaker closed after successful operation: {OperationName}", operationName);
+                    if (circuitBreaker.State == CircuitBreakerStateEnum.HalfOpen)
+                    {
+                        circuitBreaker.State = CircuitBreakerStateEnum.Closed;
+                        circuitBreaker.FailureCount = 0;
+                        _logger.LogInformation("Circuit breaker closed after successful operation: {OperationName}", operationName);
+                    }
+                    else if (circuitBreaker.State == CircuitBreakerStateEnum.Closed)
+                    {
+                        circuitBreaker.FailureCount = 0;
+                    }
                 }
 
                 if (attempt > 1)
@@ -162,9 +172,9 @@ public class ZalroNixErrorHandler : IDisposable
     /// </summary>
     public T ExecuteWithRetry<T>(string operationName, Func<T> operation, RetryPolicy? customRetryPolicy = null)
     {
-        // Blocks on the async path; Task.Delay waits between retries block the calling thread, and
-        // failures arrive wrapped in AggregateException.
-        return ExecuteWithRetryAsync(operationName, () => Task.FromResult(operation()), customRetryPolicy).Result;
+        // Blocks on the async path, run on the thread pool so its retry delays never wait for the
+        // caller's blocked synchronization context; failures arrive wrapped in AggregateException.
+        return Task.Run(() => ExecuteWithRetryAsync(operationName, () => Task.FromResult(operation()), customRetryPolicy)).Result;
     }
 
     /// <summary>

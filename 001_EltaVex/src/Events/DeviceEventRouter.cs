@@ -3,6 +3,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 
 namespace EltaVex.Events;
@@ -17,7 +18,7 @@ public class DeviceEventRouter : IDisposable
     /// Keyed by the exact runtime type, so a handler subscribed for a base event type never
     /// receives derived events.
     /// </summary>
-    private readonly ConcurrentDictionary<Type, ConcurrentBag<WeakReference>> _subscribers;
+    private readonly ConcurrentDictionary<Type, ConcurrentBag<HandlerReference>> _subscribers;
     private readonly ConcurrentQueue<EventItem> _eventQueue;
     /// <summary>
     /// Created once in the constructor; a Thread cannot be restarted, so a stopped router cannot be
@@ -48,7 +49,7 @@ public class DeviceEventRouter : IDisposable
     public DeviceEventRouter(ILogger<DeviceEventRouter> logger)
     {
         _logger = logger ?? throw new ArgumentNullException(nameof(logger));
-        _subscribers = new ConcurrentDictionary<Type, ConcurrentBag<WeakReference>>();
+        _subscribers = new ConcurrentDictionary<Type, ConcurrentBag<HandlerReference>>();
         _eventQueue = new ConcurrentQueue<EventItem>();
         _cancellationTokenSource = new CancellationTokenSource();
         _shutdownEvent = new ManualResetEventSlim(false);
@@ -78,8 +79,16 @@ public class DeviceEventRouter : IDisposable
                 return;
 
             _isRunning = true;
-            // Throws if the thread already ran, which happens when Start is called after Stop.
-            _dispatchThread.Start();
+            try
+            {
+                _dispatchThread.Start();
+            }
+            catch (ThreadStateException)
+            {
+                // The thread already ran, which happens when Start is called after Stop.
+                _isRunning = false;
+                throw;
+            }
             
             _logger.LogInformation("DeviceEventRouter started");
         }
@@ -134,12 +143,14 @@ public class DeviceEventRouter : IDisposable
             throw new ArgumentNullException(nameof(handler));
 
         var eventType = typeof(T);
-        // The handler is held only through a WeakReference, so a lambda with no other strong
-        // reference can be collected and silently stop receiving events.
-        var subscribers = _subscribers.GetOrAdd(eventType, _ => new ConcurrentBag<WeakReference>());
+        // Cleanup and Unsubscribe replace a bag under the same lock, so no addition is lost.
+        lock (_subscribers)
+        {
+            var subscribers = _subscribers.GetOrAdd(eventType, _ => new ConcurrentBag<HandlerReference>());
 
-        // Add weak reference to handler
-        subscribers.Add(new WeakReference(handler));
+            // Weak reference to the handler's target, so the subscription lasts as long as the subscriber
+            subscribers.Add(new HandlerReference(handler));
+        }
 
         _logger.LogDebug("Subscribed to event type: {EventType} - Total subscribers: {SubscriberCount}", 
             eventType.Name, GetSubscriberCount(eventType));
@@ -156,12 +167,15 @@ public class DeviceEventRouter : IDisposable
             return;
 
         var eventType = typeof(T);
-        if (_subscribers.TryGetValue(eventType, out var subscribers))
+        lock (_subscribers)
         {
-            // Replace with the references to other handlers only
-            var remaining = new ConcurrentBag<WeakReference>(subscribers.Where(wr => !Equals(wr.Target, handler)));
-            _subscribers.TryUpdate(eventType, remaining, subscribers);
-            _logger.LogDebug("Unsubscribed from event type: {EventType}", eventType.Name);
+            if (_subscribers.TryGetValue(eventType, out var subscribers))
+            {
+                // Replace with the references to other handlers only
+                var remaining = new ConcurrentBag<HandlerReference>(subscribers.Where(wr => !wr.Matches(handler)));
+                _subscribers.TryUpdate(eventType, remaining, subscribers);
+                _logger.LogDebug("Unsubscribed from event type: {EventType}", eventType.Name);
+            }
         }
     }
 
@@ -269,9 +283,9 @@ public class DeviceEventRouter : IDisposable
 
                 foreach (var weakRef in subscribers)
                 {
-                    // A collected handler's Target is null, so it is skipped without being counted
-                    // as a failure.
-                    if (weakRef.Target is Delegate handler)
+                    // A handler whose target was collected is skipped without being counted as a
+                    // failure.
+                    if (weakRef.GetHandler() is Delegate handler)
                     {
                         try
                         {
@@ -322,18 +336,22 @@ public class DeviceEventRouter : IDisposable
             {
                 var eventType = kvp.Key;
                 var subscribers = kvp.Value;
-                var aliveRefs = new ConcurrentBag<WeakReference>();
+                var aliveRefs = new ConcurrentBag<HandlerReference>();
 
-                foreach (var weakRef in subscribers)
+                // Subscribe waits, so nothing is added to the bag between its copy and its replacement
+                lock (_subscribers)
                 {
-                    if (weakRef.IsAlive)
-                        aliveRefs.Add(weakRef);
-                    else
-                        cleanupCount++;
-                }
+                    foreach (var weakRef in subscribers)
+                    {
+                        if (weakRef.IsAlive)
+                            aliveRefs.Add(weakRef);
+                        else
+                            cleanupCount++;
+                    }
 
-                // Replace with the alive references only
-                _subscribers.TryUpdate(eventType, aliveRefs, subscribers);
+                    // Replace with the alive references only
+                    _subscribers.TryUpdate(eventType, aliveRefs, subscribers);
+                }
             }
 
             if (cleanupCount > 0)
@@ -435,6 +453,30 @@ internal class EventItem
         Priority = priority;
         EnqueuedAt = DateTime.UtcNow;
     }
+}
+
+/// <summary>
+/// A handler held through a weak reference to its target, with its method held strongly: the
+/// delegate passed to Subscribe is usually referenced by nothing else. A static handler has no
+/// target and is held strongly.
+/// </summary>
+internal sealed class HandlerReference : WeakReference
+{
+    private readonly Delegate? _staticHandler;
+    private readonly Type _delegateType;
+    private readonly MethodInfo _method;
+
+    public HandlerReference(Delegate handler) : base(handler.Target ?? handler)
+    {
+        _staticHandler = handler.Target == null ? handler : null;
+        _delegateType = handler.GetType();
+        _method = handler.Method;
+    }
+
+    public bool Matches(Delegate handler) => Equals(Target, handler.Target ?? handler) && handler.Method == _method;
+
+    public Delegate? GetHandler() =>
+        _staticHandler ?? (Target is { } target ? Delegate.CreateDelegate(_delegateType, target, _method) : null);
 }
 
 /// <summary>

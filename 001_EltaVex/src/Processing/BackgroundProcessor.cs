@@ -13,8 +13,8 @@ namespace EltaVex.Processing
     {
         private readonly ILogger<BackgroundProcessor> _logger;
         private readonly ConcurrentQueue<ProcessingTask> _taskQueue;
-        private readonly CancellationTokenSource _cancellationTokenSource;
-        private readonly Thread _processingThread;
+        private CancellationTokenSource _cancellationTokenSource;
+        private Thread _processingThread;
         private readonly ManualResetEventSlim _shutdownEvent;
         
         private volatile bool _isRunning;
@@ -93,6 +93,19 @@ namespace EltaVex.Processing
                 // can be started only once.
                 if (_isRunning)
                     return;
+
+                // After a Stop the thread has run and the token is cancelled, so both are made anew.
+                if (_processingThread.ThreadState != ThreadState.Unstarted)
+                {
+                    _cancellationTokenSource.Dispose();
+                    _cancellationTokenSource = new CancellationTokenSource();
+                    _shutdownEvent.Reset();
+                    _processingThread = new Thread(ProcessingThreadMain)
+                    {
+                        Name = "EltaVex-BackgroundProcessor",
+                        IsBackground = true
+                    };
+                }
 
                 // The flag is set before the thread starts, so the worker loop sees it true on its
                 // first check.
@@ -243,9 +256,16 @@ namespace EltaVex.Processing
                 _logger.LogDebug("Task completed: {TaskType} - {TaskId} in {Duration}ms", 
                     task.TaskType, task.TaskId, duration.TotalMilliseconds);
 
-                // Handlers run on the worker thread; an exception from one lands in the general
-                // catch below and counts as a task failure.
-                TaskCompleted?.Invoke(this, new ProcessingTaskCompletedEventArgs(task, duration));
+                // Handlers run on the worker thread; an exception from one is logged, and the task
+                // still counts as processed only.
+                try
+                {
+                    TaskCompleted?.Invoke(this, new ProcessingTaskCompletedEventArgs(task, duration));
+                }
+                catch (Exception ex)
+                {
+                    _logger.LogError(ex, "TaskCompleted handler failed: {TaskType} - {TaskId}", task.TaskType, task.TaskId);
+                }
             }
             catch (OperationCanceledException)
             {
