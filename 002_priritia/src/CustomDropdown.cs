@@ -141,20 +141,25 @@ namespace priritia {
     private static void OnItemsSourceChanged(BindableObject bindable, object? oldValue, object? newValue) {
       if (bindable is not CustomDropdown dropdown) return;
 
+      // The replaced collection no longer updates this dropdown.
+      if (oldValue is System.Collections.Specialized.INotifyCollectionChanged oldObservable) {
+        oldObservable.CollectionChanged -= dropdown.OnItemsCollectionChanged;
+      }
+
       if (newValue is IEnumerable items) {
         // Items are turned into strings; null entries become "" so the sheet gets no null buttons.
         dropdown._items = items.Cast<object?>().Select(x => x?.ToString() ?? "").ToList();
         dropdown.UpdateSelectedItemDisplay();
 
         if (newValue is System.Collections.Specialized.INotifyCollectionChanged observable) {
-          // This handler is never removed, so an old collection keeps updating this dropdown after
-          // ItemsSource changes.
-          observable.CollectionChanged += (s, e) => {
-            dropdown._items = items.Cast<object?>().Select(x => x?.ToString() ?? "").ToList();
-            dropdown.UpdateSelectedItemDisplay();
-          };
+          observable.CollectionChanged += dropdown.OnItemsCollectionChanged;
         }
       }
+    }
+
+    private void OnItemsCollectionChanged(object? sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e) {
+      _items = ((IEnumerable)sender!).Cast<object?>().Select(x => x?.ToString() ?? "").ToList();
+      UpdateSelectedItemDisplay();
     }
 
     private static void OnSelectedItemChanged(BindableObject bindable, object? oldValue, object? newValue) {

@@ -348,6 +348,7 @@ public partial class MainPage : ContentPage
         }
         catch (Exception ex)
         {
+            OnExcelErrorOccurred($"Failed to disconnect from Excel: {ex.Message}");
         }
     }
 
@@ -362,6 +363,7 @@ public partial class MainPage : ContentPage
         }
         catch (Exception ex)
         {
+            OnExcelErrorOccurred($"Failed to get the active cell: {ex.Message}");
         }
     }
 
@@ -733,12 +735,16 @@ public partial class MainPage : ContentPage
         }
     }
 
-    protected override void OnDisappearing()
+    protected override void OnHandlerChanging(HandlerChangingEventArgs args)
     {
         try
         {
-            // The ViewModel is disposed each time the page disappears, before any event is
-            // detached.
+            // The page is torn down once its handler is disconnected, when it leaves for good; a
+            // page that disappears and appears again keeps its ViewModel and handlers.
+            if (args.NewHandler != null)
+                return;
+
+            // The ViewModel is disposed before any event is detached.
             _viewModel?.Dispose();
             
             // Unsubscribe from X2 device events
@@ -785,7 +791,7 @@ public partial class MainPage : ContentPage
         {
             // Running this in finally makes sure the base handler is called even if detaching an
             // event throws.
-            base.OnDisappearing();
+            base.OnHandlerChanging(args);
         }
     }
 

@@ -87,6 +87,18 @@ public class AppTests : IDisposable
     }
 
     [Fact]
+    public void DropdownFollowsOnlyItsCurrentItems()
+    {
+        var first = new System.Collections.ObjectModel.ObservableCollection<string> { "Old.xlsx" };
+        var dropdown = Wait.OnMainThread(() => new CustomDropdown { ItemsSource = first });
+        var label = (Label)((Grid)dropdown.Content).Children[0];
+
+        OnMain(() => dropdown.ItemsSource = new System.Collections.ObjectModel.ObservableCollection<string> { Book });
+        OnMain(() => { first.Insert(0, "Stale.xlsx"); });
+        Assert.Equal(Book, label.Text);
+    }
+
+    [Fact]
     public void CellEntryKeepsValidAddressesAndArrowsStayWithinTheRows()
     {
         var page = StartApp(withUnit: false);
@@ -148,12 +160,17 @@ public class AppTests : IDisposable
     }
 
     [Fact]
-    public void WindowIsTitledAndStoppingItReleasesSleepPrevention()
+    public void WindowIsTitledItsPageWorksAfterReappearingAndStoppingReleasesSleepPrevention()
     {
         StartApp(withUnit: false);
         var application = _app!.Services.GetRequiredService<IApplication>();
         var window = Wait.OnMainThread(() => application.CreateWindow(new ActivationState(new MauiContext(_app.Services))));
         Assert.Equal("X2 Excel Export", window.Title);
+
+        _page = (MainPage)Wait.OnMainThread(() => ((Shell)((Window)window).Page!).CurrentPage);
+        OnMain(() => { _page.SendDisappearing(); _page.SendAppearing(); });
+        Click("ConnectExcelButton");
+        Wait.Until(() => Wait.OnMainThread(() => View<Entry>("CellEntry").Text) == "B3", 10000);
 
         var keepAlive = _app.Services.GetRequiredService<IKeepAliveManagerService>();
         keepAlive.UpdateDeviceStatus(true);

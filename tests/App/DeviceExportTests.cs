@@ -103,6 +103,20 @@ public class DeviceExportTests : IDisposable
         Wait.Until(() => viewModel.DoseRateValue == "1.25", 10000);
         Assert.Equal("mGy/s", viewModel.DoseRateUnit);
         Assert.Equal("80.12", viewModel.TubeVoltageValue);
+
+        // Reading the light sensor's label leaves no file behind.
+        File.Delete("/tmp/light_sensor_unit.txt");
+        _unit.Drop("async/measurement/livevalue.xml",
+            "<?xml version=\"1.0\"?><LiveValue probeKey=\"Rf\" itemKey=\"Illuminance\"><Value>12</Value><Unit>lx</Unit></LiveValue>");
+        Wait.Until(() => viewModel.LuminousValue == "12", 10000);
+        Assert.Equal("Illuminance", viewModel.LuminousLabel);
+        Assert.False(File.Exists("/tmp/light_sensor_unit.txt"));
+
+        // The device strings shown last after a reset are the disconnected ones.
+        var serials = new List<string>();
+        viewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(MainPageViewModel.DeviceSerial)) serials.Add(viewModel.DeviceSerial); };
+        viewModel.DeviceStatus.ResetDeviceInfo();
+        Assert.Equal("Not Connected", serials.Last());
     }
 
     [Fact]
@@ -133,6 +147,14 @@ public class DeviceExportTests : IDisposable
                 text += System.Text.Encoding.UTF8.GetString(next.Data[6..]);
             return text.Contains("<ProbeState key=\"Rf\" name=\"R/F Sensor\"");
         }, 5000);
+
+        // A Close while the loop backs off after a failing handler still closes the connection.
+        var failing = false;
+        connection.FileReceived += (_, _) => { if (failing) throw new IOException("handler"); };
+        connection.BackgroundException += (_, _) => failing = false;
+        failing = true;
+        connection.WriteFile("request", new ZalroNixFrameBuilder().BuildReadFileFrame("/meta/BaseUnit/identity.xml"));
+        Wait.Until(() => !failing);
 
         connection.Close();
         Assert.False(connection.IsOpen);

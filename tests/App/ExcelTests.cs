@@ -99,6 +99,14 @@ public class ExcelTests : IDisposable
         Assert.True(await service.WriteToExcelAsync("note", "D7"));
         Assert.Equal("note", _excel.Cell(Book, "Sheet1", "D7"));
 
+        // Another workbook brings its own sheets and cell, and the bound cell changes on the main thread.
+        var cellThreads = new System.Collections.Concurrent.ConcurrentQueue<bool>();
+        viewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ExcelViewModel.SelectedCell)) cellThreads.Enqueue(Microsoft.Maui.ApplicationModel.MainThread.IsMainThread); };
+        Wait.OnMainThread(() => viewModel.SelectedWorkbook = "Calibration.xlsx");
+        Wait.Until(() => Wait.OnMainThread(() => viewModel.SheetOptions.ToArray()).SequenceEqual(new[] { "Data", "Summary" }) && viewModel.SelectedCell == "A1", 10000);
+        Assert.Equal("Data", viewModel.SelectedSheet);
+        Assert.All(cellThreads, Assert.True);
+
         // The monitor's first poll, started by ConnectAsync, lands before the disconnect.
         await Task.Delay(1000);
         await service.DisconnectAsync();

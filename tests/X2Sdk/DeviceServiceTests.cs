@@ -1,4 +1,8 @@
 using System.ComponentModel;
+using Microsoft.Extensions.Logging.Abstractions;
+using priritia.Controllers;
+using priritia.Services;
+using priritia.ViewModels;
 using X2Sdk.Services;
 
 namespace X2ExcelExport.Tests.X2Sdk;
@@ -28,6 +32,8 @@ public class DeviceServiceTests
     public void ProbeStateAndMeasurementsAreReadIntoStateAndCounts()
     {
         var service = new X2DeviceService();
+        var keepAlive = new KeepAliveController(new KeepAliveManagerService(NullLogger<KeepAliveManagerService>.Instance));
+        var viewModel = new MainPageViewModel(service, keepAlive, new ExcelCommunicator());
         var changed = new List<string?>();
         var errors = new List<string>();
         ((INotifyPropertyChanged)service).PropertyChanged += (_, e) => changed.Add(e.PropertyName);
@@ -44,7 +50,8 @@ public class DeviceServiceTests
         Assert.Equal(("Measurement completed", "Completed"), (service.MeasurementStatus, service.MeasurementType));
         // A generic "Time" item placed before "ExposureTime" gives way to it.
         service.HandleMeasurementData("/measurement/measurement.xml", xml.Replace("type=\"Completed\"", "type=\"Progressed\"")
-            .Replace("<Item key=\"ExposureTime\"", "<Item key=\"Time\" name=\"T\"><ScaledValue unit=\"s\"><Value digits=\"1\">9</Value></ScaledValue><UnscaledValue unit=\"s\" /></Item><Item key=\"ExposureTime\""));
+            .Replace("<Item key=\"ExposureTime\"", "<Item key=\"Time\" name=\"T\"><ScaledValue unit=\"s\"><Value digits=\"1\">9</Value></ScaledValue><UnscaledValue unit=\"s\" /></Item><Item key=\"ExposureTime\"")
+            .Replace("<Item key=\"Dose\"", "<Item key=\"TF\" name=\"TF\"><ScaledValue unit=\"mm\"><Value digits=\"2\">2.5</Value></ScaledValue><UnscaledValue unit=\"mm\" /></Item><Item key=\"Dose\""));
         Assert.Empty(errors);
         Assert.Equal(2, service.MeasurementCount);
         Assert.Equal(2, service.SensorDataCount);
@@ -55,6 +62,8 @@ public class DeviceServiceTests
         Assert.Equal(("254.37", "uGy"), (service.DoseValue, service.DoseUnit));
         Assert.Equal(("102.5", "ms"), (service.ExposureTimeValue, service.ExposureTimeUnit));
         Assert.Equal(("", ""), (service.EnergyValue, service.EnergyUnit));
+        // The page's view model shows the service's values.
+        Assert.Equal(("80.12", "kV", "2.5", "mm"), (viewModel.VoltageValue, viewModel.VoltageUnit, viewModel.FiltrationValue, viewModel.FiltrationUnit));
 
         service.HandleProbeStateData("/probestate/probestate.xml", "<ProbeState />");
         Assert.Equal(2, service.ProbeStateChanges);

@@ -62,6 +62,11 @@ namespace priritia.Services
         /// </summary>
         private nint _backgroundTaskId = UIKit.UIApplication.BackgroundTaskInvalid;
         private readonly List<NSObject> _lifecycleObservers = new List<NSObject>();
+        /// <summary>
+        /// The heartbeat timer runs on a pool thread while lifecycle handlers run on the main
+        /// thread; both begin and end background tasks under this lock.
+        /// </summary>
+        private readonly object _backgroundTaskLock = new object();
 
         public KeepAliveManagerService(ILogger<KeepAliveManagerService> logger)
         {
@@ -209,22 +214,28 @@ namespace priritia.Services
         /// </summary>
         private void StartBackgroundTask()
         {
-            if (_backgroundTaskId != UIKit.UIApplication.BackgroundTaskInvalid) return;
-
-            // The expiration handler ends the task and resets the id. The next timer tick can then
-            // start a fresh one while the conditions still hold.
-            _backgroundTaskId = UIKit.UIApplication.SharedApplication.BeginBackgroundTask(() =>
+            lock (_backgroundTaskLock)
             {
-                EndBackgroundTask();
-            });
+                if (_backgroundTaskId != UIKit.UIApplication.BackgroundTaskInvalid) return;
+
+                // The expiration handler ends the task and resets the id. The next timer tick can then
+                // start a fresh one while the conditions still hold.
+                _backgroundTaskId = UIKit.UIApplication.SharedApplication.BeginBackgroundTask(() =>
+                {
+                    EndBackgroundTask();
+                });
+            }
         }
 
         private void EndBackgroundTask()
         {
-            if (_backgroundTaskId == UIKit.UIApplication.BackgroundTaskInvalid) return;
+            lock (_backgroundTaskLock)
+            {
+                if (_backgroundTaskId == UIKit.UIApplication.BackgroundTaskInvalid) return;
 
-            UIKit.UIApplication.SharedApplication.EndBackgroundTask(_backgroundTaskId);
-            _backgroundTaskId = UIKit.UIApplication.BackgroundTaskInvalid;
+                UIKit.UIApplication.SharedApplication.EndBackgroundTask(_backgroundTaskId);
+                _backgroundTaskId = UIKit.UIApplication.BackgroundTaskInvalid;
+            }
         }
 
         /// <summary>
@@ -265,8 +276,8 @@ namespace priritia.Services
 
         /// <summary>
         /// This acts only on transitions: starting when conditions become true and nothing is held
-        /// yet, and stopping when they become false while prevention is active. Otherwise it does
-        /// nothing.
+        /// yet, and stopping when they become false while prevention, a background task or the
+        /// heartbeat is held. Otherwise it does nothing.
         /// </summary>
         private void UpdateSleepPrevention()
         {
@@ -284,7 +295,8 @@ namespace priritia.Services
                     StartBackgroundKeepAlive();
                 }
             }
-            else if (!shouldPreventSleep && _isPreventingSleep)
+            else if (!shouldPreventSleep && (_isPreventingSleep || _keepAliveTimer != null ||
+                     _backgroundTaskId != UIKit.UIApplication.BackgroundTaskInvalid))
             {
                 _logger.LogInformation("Stopping sleep prevention - conditions no longer met");
                 StopPreventingSleep();

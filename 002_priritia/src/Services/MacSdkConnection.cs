@@ -48,6 +48,7 @@ namespace priritia.Services
                 var findResult = X2NativeInterface.x2_find_device(0x24D9, 0x09CE);
                 if (findResult != 0)
                 {
+                    X2NativeInterface.x2_cleanup_device();
                     throw new InvalidOperationException($"Failed to find X2 device: error code {findResult}");
                 }
 
@@ -216,7 +217,9 @@ namespace priritia.Services
                 catch (Exception ex)
                 {
                     BackgroundException?.Invoke(this, ex);
-                    await Task.Delay(100, cancellationToken);
+                    // A Close during the back-off ends the delay without throwing, so the loop ends
+                    // normally and Close's wait goes on to the native cleanup.
+                    await Task.Delay(100, cancellationToken).ConfigureAwait(ConfigureAwaitOptions.SuppressThrowing);
                 }
             }
         }

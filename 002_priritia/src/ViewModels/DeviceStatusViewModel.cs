@@ -58,6 +58,11 @@ namespace priritia.ViewModels
                 {
                     _isConnected = value;
                     OnPropertyChanged(nameof(IsConnected));
+                    // Without metadata the device strings depend on this flag as well.
+                    OnPropertyChanged(nameof(DeviceName));
+                    OnPropertyChanged(nameof(DeviceSerial));
+                    OnPropertyChanged(nameof(DeviceArticleNumber));
+                    OnPropertyChanged(nameof(DeviceVersion));
                 }
             }
         }

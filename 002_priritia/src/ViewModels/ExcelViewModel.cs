@@ -128,9 +128,9 @@ namespace priritia.ViewModels {
                     OnPropertyChanged(nameof(SelectedWorkbook));
                     
                     // If export is enabled, update Excel with the new workbook selection
-                    if (_isExportEnabled) {
+                    if (IsExportEnabled) {
                         var currentWorkbook = _selectedWorkbook ?? "";
-                        _excelCommunicator.UpdateExportStatus(_isExportEnabled, currentWorkbook);
+                        _excelCommunicator.UpdateExportStatus(true, currentWorkbook);
                     }
                 }
             }

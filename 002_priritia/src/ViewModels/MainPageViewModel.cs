@@ -162,15 +162,15 @@ public class MainPageViewModel : INotifyPropertyChanged
     public string ExposureTimeValue => _deviceService?.ExposureTimeValue ?? _exposureTimeValue;
     public string ExposureTimeUnit => _deviceService?.ExposureTimeUnit ?? _exposureTimeUnit;
     public string PulsesValue => _deviceService?.PulsesValue ?? _pulsesValue;
-    public string PulsesUnit => _pulsesUnit; // Not in service yet
+    public string PulsesUnit => _deviceService?.PulsesUnit ?? _pulsesUnit;
     public string CurrentValue => _deviceService?.CurrentValue ?? _currentValue;
-    public string CurrentUnit => _currentUnit; // Not in service yet
-    public string VoltageValue => _voltageValue; // Not in service yet
-    public string VoltageUnit => _voltageUnit; // Not in service yet
-    public string TemperatureValue => _temperatureValue; // Not in service yet
-    public string TemperatureUnit => _temperatureUnit; // Not in service yet
-    public string FiltrationValue => _filtrationValue;
-    public string FiltrationUnit => _filtrationUnit;
+    public string CurrentUnit => _deviceService?.CurrentUnit ?? _currentUnit;
+    public string VoltageValue => _deviceService?.VoltageValue ?? _voltageValue;
+    public string VoltageUnit => _deviceService?.VoltageUnit ?? _voltageUnit;
+    public string TemperatureValue => _deviceService?.TemperatureValue ?? _temperatureValue;
+    public string TemperatureUnit => _deviceService?.TemperatureUnit ?? _temperatureUnit;
+    public string FiltrationValue => _deviceService?.FiltrationValue ?? _filtrationValue;
+    public string FiltrationUnit => _deviceService?.FiltrationUnit ?? _filtrationUnit;
     public string HalfValueLayerValue => _halfValueLayerValue; // Not in service yet
     public string HalfValueLayerUnit => _halfValueLayerUnit; // Not in service yet
     public string LuminousValue => _luminousValue; // Not in service yet
@@ -1058,6 +1058,7 @@ public class MainPageViewModel : INotifyPropertyChanged
             OnPropertyChanged(nameof(HalfValueLayerUnit));
             OnPropertyChanged(nameof(LuminousValue));
             OnPropertyChanged(nameof(LuminousUnit));
+            OnPropertyChanged(nameof(LuminousLabel));
             OnPropertyChanged(nameof(DosePerPulseValue));
             OnPropertyChanged(nameof(DosePerPulseUnit));
             OnPropertyChanged(nameof(DoseLengthProductValue));
@@ -1363,7 +1364,6 @@ public class MainPageViewModel : INotifyPropertyChanged
     /// </summary>
     private string GetLuminousLabel(string? unit)
     {
-        System.IO.File.WriteAllText("/tmp/light_sensor_unit.txt", $"Light sensor unit: {unit}");
         if (string.IsNullOrEmpty(unit)) return "Light Sensor";
         if (unit.Contains("cd/m") || unit.Contains("nit") || unit.Contains("stilb") || unit.Contains("lambert") || unit.Contains("fL")) return "Luminance";
         if (unit.Contains("lux") || unit.Contains("lm/m") || unit.Contains("fc") || unit.Contains("lx")) return "Illuminance";

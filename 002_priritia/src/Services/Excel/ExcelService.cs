@@ -204,9 +204,9 @@ public class ExcelService : IExcelService
         {
             // Excel에서 현재 활성 시트 확인
             var activeSheet = await _excelCommunicator.GetActiveSheetName();
-            // The active sheet is taken from the application as a whole, not checked against this
-            // workbook's list.
-            selectedSheet = !string.IsNullOrEmpty(activeSheet) ? activeSheet : sheets.First();
+            // The application's active sheet is taken only when this workbook has a sheet of that
+            // name, since it may belong to another workbook.
+            selectedSheet = !string.IsNullOrEmpty(activeSheet) && sheets.Contains(activeSheet) ? activeSheet : sheets.First();
         }
         
         await MainThread.InvokeOnMainThreadAsync(() =>
@@ -295,12 +295,15 @@ public class ExcelService : IExcelService
         // Update connection manager
         _connectionManager.ActiveCell = cleanCell;
         
-        // ViewModel의 SelectedCell도 업데이트하여 UI 버튼 상태 반영
-        _excelViewModel.SelectedCell = cleanCell;
-        
-        // Raised on whichever thread called this, including the thread-pool thread from
-        // OnSheetListChanged.
-        SelectedCellChanged?.Invoke(cleanCell ?? "");
+        // Callers include thread-pool tasks, so the bound ViewModel and the event's listeners are
+        // updated on the main thread.
+        await MainThread.InvokeOnMainThreadAsync(() =>
+        {
+            // ViewModel의 SelectedCell도 업데이트하여 UI 버튼 상태 반영
+            _excelViewModel.SelectedCell = cleanCell;
+
+            SelectedCellChanged?.Invoke(cleanCell ?? "");
+        });
     }
 
     // Events

@@ -343,8 +343,9 @@ namespace priritia.Services.Export
                     // Try direct match first
                     if (itemsByKey.TryGetValue(deviceValueKey, out var matchingItem))
                     {
-                        orderedItems.Add(matchingItem);
-                        addedKeys.Add(matchingItem.Key);
+                        // A key already taken, directly or through a compound key, is not added again
+                        if (addedKeys.Add(matchingItem.Key))
+                            orderedItems.Add(matchingItem);
                     }
                     else if (deviceValueKey.Contains('|'))
                     {
@@ -379,8 +380,7 @@ namespace priritia.Services.Export
 
 
 
-                // Each item appears at most once, except when a direct-match key is also listed
-                // again later; only the compound branch checks addedKeys.
+                // Each item appears at most once.
                 return orderedItems;
             }
             catch (Exception ex)
