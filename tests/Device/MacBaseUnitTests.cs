@@ -104,22 +104,28 @@ public class MacBaseUnitTests
     }
 
     [Fact]
-    public async Task ConnectionWithoutAUnitFails()
+    public async Task ConnectionWithoutAUnitFailsAndAUnitPluggedInLaterIsFound()
     {
         DeviceFolder.Unplug();
         using var commands = new MacX2Commands();
         var baseUnit = new MacBaseUnit(commands);
         var failed = 0;
+        var initialized = new TaskCompletionSource<MetaInfo>();
         baseUnit.DeviceConnectionFailed += () => Interlocked.Increment(ref failed);
+        baseUnit.DeviceInitialized += meta => initialized.TrySetResult(meta);
         try
         {
             Assert.False(await baseUnit.StartConnectionAsync());
             Assert.Equal(1, failed);
             Assert.False(baseUnit.IsInitialized);
+
+            using var unit = new DeviceFolder(withAsyncFiles: false);
+            Assert.Equal("SN20261", (await Wait.For(initialized.Task)).Identities[0].SerialNumber);
         }
         finally
         {
             baseUnit.Dispose();
+            await commands.DisconnectAsync();
         }
     }
 }

@@ -21,7 +21,8 @@ public class MacX2CommandsTests
         commands.AsyncSensorDataReceived += (name, xml) => files[name] = xml;
         commands.DeviceDisconnected += reason => disconnected.TrySetResult(reason);
 
-        Assert.True(await commands.ConnectAsync());
+        // Awaited from a UI thread, which is busy waiting for the call
+        Assert.True(new UiThread().Run(commands.ConnectAsync, 30000));
         var meta = await Wait.For(initialized.Task);
 
         Assert.Equal(new[] { "connected", "initialized" }, order);
@@ -45,6 +46,26 @@ public class MacX2CommandsTests
         await commands.DisconnectAsync();
         Assert.Equal("User requested disconnect", await Wait.For(disconnected.Task));
         Assert.False(commands.IsConnected());
+
+        // The same instance connects again after a disconnect.
+        Assert.True(await commands.ConnectAsync());
+        Assert.True(commands.IsConnected());
+        await commands.DisconnectAsync();
+    }
+
+    [Fact]
+    public async Task UnitWhoseMetadataCannotBeReadDoesNotConnect()
+    {
+        using var unit = new DeviceFolder(withAsyncFiles: false);
+        unit.Drop("meta/BaseUnit/identity.xml", "<?xml version=\"1.0\"?><metaInfo><identity name=\"X2");
+        using var commands = new MacX2Commands();
+        var error = new TaskCompletionSource<string>();
+        commands.DeviceError += message => error.TrySetResult(message);
+
+        Assert.False(await commands.ConnectAsync());
+        Assert.StartsWith("All 2 connection attempts failed", await Wait.For(error.Task));
+        Assert.False(commands.IsConnected());
+        await commands.DisconnectAsync();
     }
 
     [Fact]
@@ -66,5 +87,37 @@ public class MacX2CommandsTests
 
         commands.ResetNativeErrorStats();
         Assert.Equal(0, commands.GetNativeErrorStats().recoveryAttempts);
+    }
+
+    /// <summary>
+    /// A UI thread: it runs the work posted to it in order, and is itself the thread that waits for
+    /// the call it starts.
+    /// </summary>
+    private sealed class UiThread : SynchronizationContext
+    {
+        private readonly BlockingCollection<(SendOrPostCallback Work, object? State)> _queue = new();
+
+        public override void Post(SendOrPostCallback d, object? state)
+        {
+            if (!_queue.IsAddingCompleted)
+                _queue.Add((d, state));
+        }
+
+        public T Run<T>(Func<Task<T>> start, int timeoutMs)
+        {
+            T result = default!;
+            var thread = new Thread(() =>
+            {
+                SetSynchronizationContext(this);
+                var task = start();
+                task.ContinueWith(_ => _queue.CompleteAdding(), TaskScheduler.Default);
+                foreach (var (work, state) in _queue.GetConsumingEnumerable())
+                    work(state);
+                result = task.GetAwaiter().GetResult();
+            }) { IsBackground = true };
+            thread.Start();
+            Assert.True(thread.Join(timeoutMs), "the call did not return");
+            return result;
+        }
     }
 }

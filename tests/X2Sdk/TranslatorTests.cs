@@ -137,6 +137,18 @@ public class TranslatorTests
         var sessions = new SessionListTranslator().Read("<Sessions><Session id=\"s1\" date=\"2026-12-01T09:00:00\" /><Session id=\"s2\" date=\"2026-12-02T09:00:00\" /></Sessions>");
         Assert.Equal(new[] { "s1", "s2" }, sessions.Select(s => s.Key));
         Assert.Empty(new SessionListTranslator().Read("<Other />"));
+        var culture = System.Globalization.CultureInfo.CurrentCulture;
+        try
+        {
+            // A machine whose culture puts the day first reads the same dates.
+            System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            Assert.Equal(new DateTime(2026, 12, 1, 9, 0, 0), new SessionListTranslator().Read(
+                "<Sessions><Session id=\"s1\" date=\"12/01/2026 09:00:00\" /></Sessions>").Single().Value);
+        }
+        finally
+        {
+            System.Globalization.CultureInfo.CurrentCulture = culture;
+        }
 
         var session = new MeasurementSessionTranslator().Read(
             "<Session id=\"s1\" probeKey=\"RfProbe\" probeName=\"R/F\" startDate=\"2026-12-01T09:00:00\" stopDate=\"2026-12-01T10:00:00\"><Measurement>m1</Measurement><Measurement>m1</Measurement></Session>");

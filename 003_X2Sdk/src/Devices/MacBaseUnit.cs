@@ -87,7 +87,7 @@ namespace X2Sdk.Devices
         /// <summary>
         /// Cache for panel layouts to avoid repeated calls to GetPanelLayoutAsync
         /// </summary>
-        private readonly Dictionary<string, PanelLayout> _panelLayoutCache = new Dictionary<string, PanelLayout>();
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, PanelLayout> _panelLayoutCache = new System.Collections.Concurrent.ConcurrentDictionary<string, PanelLayout>();
 
         /// <summary>
         /// Composite device detection handler
@@ -176,7 +176,7 @@ namespace X2Sdk.Devices
             _connection.DeviceInitialized += OnMacX2DeviceInitialized;
 
             // Initialize composite device handler
-            _compositeHandler = new MacCompositeDeviceHandler(_logger as ILogger<MacCompositeDeviceHandler>);
+            _compositeHandler = new MacCompositeDeviceHandler(_logger);
             _compositeHandler.CompositeDeviceDetected += OnCompositeDeviceDetected;
             _compositeHandler.Initialize(); // Start monitoring DriverKit events
 
@@ -453,24 +453,24 @@ namespace X2Sdk.Devices
                 // same byte[] handler signature.
                 byte[] fileData = System.Text.Encoding.UTF8.GetBytes(xmlContent);
                 
-                // _isInitializing is read here without _fileBufferLock. A file that arrives while
-                // CompleteInitialization is running can still be enqueued after the queue has been
-                // drained, and would then wait until the next call to CompleteInitialization.
-                if (_isInitializing )
+                // _isInitializing is read under _fileBufferLock, which CompleteInitialization holds
+                // while it drains the queue, so a file is either buffered before the drain or
+                // processed here.
+                lock (_fileBufferLock)
                 {
-                    // Buffer files received before initialization is complete
-                    lock (_fileBufferLock)
+                    if (_isInitializing)
                     {
+                        // Buffer files received before initialization is complete
                         _pendingAsyncFiles.Enqueue(new AsyncFileInfo(fileName, fileData));
                     }
-                }
-                else
-                {
-                    // Initialization is complete, process file with priority and async execution
-                    int priority = DetermineFilePriority(fileName);
-                    // Use Task.Run for true async execution
-                    Task.Run(() => ProcessAsyncFile(fileName, fileData));
-                    _logger?.LogDebug("Enqueued file for background processing: {FileName} (Priority: {Priority})", fileName, priority);
+                    else
+                    {
+                        // Initialization is complete, process file with priority and async execution
+                        int priority = DetermineFilePriority(fileName);
+                        // Use Task.Run for true async execution
+                        Task.Run(() => ProcessAsyncFile(fileName, fileData));
+                        _logger?.LogDebug("Enqueued file for background processing: {FileName} (Priority: {Priority})", fileName, priority);
+                    }
                 }
             }
             catch (Exception ex)
@@ -785,11 +785,18 @@ namespace X2Sdk.Devices
             {
                 _logger?.LogInformation("Enabling composite device detection fallback");
                 
-                // Stop existing USB monitoring
+                // Stop existing USB monitoring. The flag stays set, so the polling loop goes on with
+                // the new listener.
                 if (_isListening)
                 {
                     StopListening();
-                    _isListening = false;
+                }
+                else
+                {
+                    // Before monitoring has started no polling loop runs, so monitoring is set up
+                    // in full; it registers the same listener.
+                    SetupUSBMonitoring();
+                    return;
                 }
 
                 // Get composite callback from handler

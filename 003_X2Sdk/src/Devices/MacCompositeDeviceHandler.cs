@@ -6,13 +6,13 @@ namespace X2Sdk.Devices;
 
 public class MacCompositeDeviceHandler
 {
-    private readonly ILogger<MacCompositeDeviceHandler> _logger;
+    private readonly ILogger _logger;
     
     public event EventHandler<CompositeDeviceEventArgs> CompositeDeviceDetected;
     
     private CompositeDeviceDetectedCallback _compositeCallback;
     
-    public MacCompositeDeviceHandler(ILogger<MacCompositeDeviceHandler> logger = null)
+    public MacCompositeDeviceHandler(ILogger logger = null)
     {
         _logger = logger;
     }

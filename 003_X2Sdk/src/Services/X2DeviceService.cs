@@ -655,6 +655,7 @@ namespace X2Sdk.Services
                 // Failures are reported through the log and DeviceError, and the method returns
                 // false instead of throwing.
                 _logger?.LogError(ex, "Failed to initialize X2 device");
+                TotalErrorCount++;
                 DeviceError?.Invoke($"Initialization failed: {ex.Message}");
                 return false;
             }
@@ -676,6 +677,7 @@ namespace X2Sdk.Services
                 // Errors are logged and reported through DeviceError. Nothing is rethrown, so
                 // callers cannot tell success from failure by awaiting.
                 _logger?.LogError(ex, "Error during X2 device disconnection");
+                TotalErrorCount++;
                 DeviceError?.Invoke($"Disconnection error: {ex.Message}");
             }
         }
@@ -717,6 +719,7 @@ namespace X2Sdk.Services
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error handling probe state data");
+                TotalErrorCount++;
                 DeviceError?.Invoke($"Probe state error: {ex.Message}");
             }
         }
@@ -752,6 +755,7 @@ namespace X2Sdk.Services
             catch (Exception ex)
             {
                 _logger?.LogError(ex, "Error handling measurement data");
+                TotalErrorCount++;
                 DeviceError?.Invoke($"Measurement data error: {ex.Message}");
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Xml;
 using X2Sdk.Models;
 
@@ -26,9 +27,9 @@ public class SessionListTranslator : XmlTranslator
         foreach (XmlNode node in document.SelectNodes("/Sessions/Session")!)
         {
             var id = node.Attributes["id"].Value;
-            // DateTime.Parse uses the current culture and does not specify a time zone. The result
-            // depends on the machine the code runs on. Failures are not wrapped.
-            var date = DateTime.Parse(node.Attributes["date"].Value);
+            // Parsed with the invariant culture, like the unit's other dates, so the result does not
+            // depend on the machine's culture. No time zone is specified. Failures are not wrapped.
+            var date = DateTime.Parse(node.Attributes["date"].Value, CultureInfo.InvariantCulture);
             entries.Add(new(id, date));
         }
         return new SessionList(entries);

@@ -63,7 +63,7 @@ namespace X2Sdk.X2
 
         /// <summary>
         /// The constructor starts the packet processor right away. Every instance owns a background
-        /// task until it is disposed or DisconnectAsync cancels it.
+        /// task until it is disposed or DisconnectAsync cancels it; ConnectAsync starts it again.
         /// </summary>
         public MacX2Commands(ILogger logger = null)
         {
@@ -86,6 +86,14 @@ namespace X2Sdk.X2
             // raised at most once per call.
             try
             {
+                // DisconnectAsync stops the packet processor, so a new connection starts it again.
+                if (_processingCancellation.IsCancellationRequested)
+                {
+                    _processingCancellation.Dispose();
+                    _processingCancellation = new CancellationTokenSource();
+                    _packetProcessorTask = Task.Run(PacketProcessorLoop);
+                }
+
                 // Use the same robust connection mechanism as the original SDK
                 return await ConnectWithRetryAsync(2);
             }
@@ -183,8 +191,8 @@ namespace X2Sdk.X2
                     await InitializeAsync();
 
                     logger?.LogInformation("✅ Successfully connected to X2 Base Unit on attempt {Attempt}", attempt);
-                    // InitializeAsync does not rethrow. An initialization failure ends in
-                    // Disconnect, yet this attempt still returns true.
+                    // An initialization failure ends in Disconnect and is rethrown, so it fails this
+                    // attempt like any other step.
                     return true;
                 }
                 catch (Exception ex)
@@ -340,11 +348,9 @@ namespace X2Sdk.X2
         private async Task<bool> WaitForDeviceReadyWithFiltering()
         {
             // Create completion source for this handshake attempt
-            var handshakeCompletion = new TaskCompletionSource<bool>();
-            // This TaskCompletionSource is created without RunContinuationsAsynchronously. When
-            // the packet processor calls TrySetResult, the code awaiting the handshake may resume
-            // inline on the processor's thread. Until that code yields, no further packets are
-            // dequeued.
+            // The code awaiting the handshake resumes off the packet processor's thread, so the
+            // processor goes on dequeuing packets while initialization runs.
+            var handshakeCompletion = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
             _handshakeCompletion = handshakeCompletion;
             
             // Wait for completion with shorter timeout per attempt
@@ -425,9 +431,10 @@ namespace X2Sdk.X2
             catch (Exception ex)
             {
                 logger?.LogError(ex, "Error during initialization, disconnecting...");
-                // Errors end here. The device is cleaned up and DeviceDisconnected is raised, but
-                // the exception is not passed to the caller.
+                // The device is cleaned up and DeviceDisconnected is raised, then the caller gets
+                // the exception.
                 Disconnect();
+                throw;
             }
         }
 
@@ -821,9 +828,8 @@ namespace X2Sdk.X2
             // Stop packet processor
             try
             {
-                // Cancelling is final. The token source is never recreated and the processor task
-                // is started only in the constructor, so after this call the instance no longer
-                // handles incoming frames.
+                // After this call the instance handles no incoming frames until ConnectAsync
+                // starts a new processor with a new token source.
                 _processingCancellation.Cancel();
                 if (_packetProcessorTask != null)
                 {
@@ -864,8 +870,9 @@ namespace X2Sdk.X2
                 const string identityPath = "/meta/BaseUnit/identity.xml";
                 logger?.LogInformation("Reading file: {FileName}", identityPath);
                 // The read is async but is blocked on here, so this method holds the calling
-                // thread for the whole read, up to about 50 s per file.
-                var identityContent = ReadFileAsync(identityPath).GetAwaiter().GetResult();
+                // thread for the whole read, up to about 50 s per file. It runs on the thread pool,
+                // so its awaits never wait for a caller's blocked synchronization context.
+                var identityContent = Task.Run(() => ReadFileAsync(identityPath)).GetAwaiter().GetResult();
                 
                 // A null result from a failed read also lands here. Placeholder XML is
                 // substituted, so the returned MetaInfo always has at least one identity and one
@@ -881,7 +888,7 @@ namespace X2Sdk.X2
                 // Read firmware file  
                 const string firmwarePath = "/meta/BaseUnit/firmware.xml";
                 logger?.LogInformation("Reading file: {FileName}", firmwarePath);
-                var firmwareContent = ReadFileAsync(firmwarePath).GetAwaiter().GetResult();
+                var firmwareContent = Task.Run(() => ReadFileAsync(firmwarePath)).GetAwaiter().GetResult();
                 
                 if (string.IsNullOrEmpty(firmwareContent))
                 {
@@ -1363,8 +1370,8 @@ namespace X2Sdk.X2
 
         private async Task PacketProcessorLoop()
         {
-            // This loop starts in the constructor and lives as long as the token. It is not
-            // restarted on reconnect, so it must already be running when the first handshake frame
+            // This loop starts in the constructor and lives as long as the token; ConnectAsync starts
+            // it again after DisconnectAsync. It must be running when the first handshake frame
             // arrives.
             while (!_processingCancellation.Token.IsCancellationRequested)
             {
@@ -2054,7 +2061,7 @@ namespace X2Sdk.X2
         /// packet adds exactly one release.
         /// </summary>
         private readonly SemaphoreSlim _queueSemaphore = new SemaphoreSlim(0, MAX_PACKET_QUEUE);
-        private readonly CancellationTokenSource _processingCancellation = new CancellationTokenSource();
+        private CancellationTokenSource _processingCancellation = new CancellationTokenSource();
         private Task _packetProcessorTask = null;
         /// <summary>
         /// These counters are updated with Interlocked on different threads. Read them with
