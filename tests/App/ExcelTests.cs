@@ -99,6 +99,9 @@ public class ExcelTests : IDisposable
         Assert.True(await service.WriteToExcelAsync("note", "D7"));
         Assert.Equal("note", _excel.Cell(Book, "Sheet1", "D7"));
 
+        // The monitor's first poll, started by ConnectAsync, lands before the workbook changes.
+        await Task.Delay(1000);
+
         // Another workbook brings its own sheets and cell, and the bound cell changes on the main thread.
         var cellThreads = new System.Collections.Concurrent.ConcurrentQueue<bool>();
         viewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ExcelViewModel.SelectedCell)) cellThreads.Enqueue(Microsoft.Maui.ApplicationModel.MainThread.IsMainThread); };
@@ -107,8 +110,6 @@ public class ExcelTests : IDisposable
         Assert.Equal("Data", viewModel.SelectedSheet);
         Assert.All(cellThreads, Assert.True);
 
-        // The monitor's first poll, started by ConnectAsync, lands before the disconnect.
-        await Task.Delay(1000);
         await service.DisconnectAsync();
         Assert.False(service.IsConnected);
         Assert.False(keepAlive.IsExcelConnected);
