@@ -88,36 +88,4 @@ public class MacX2CommandsTests
         commands.ResetNativeErrorStats();
         Assert.Equal(0, commands.GetNativeErrorStats().recoveryAttempts);
     }
-
-    /// <summary>
-    /// A UI thread: it runs the work posted to it in order, and is itself the thread that waits for
-    /// the call it starts.
-    /// </summary>
-    private sealed class UiThread : SynchronizationContext
-    {
-        private readonly BlockingCollection<(SendOrPostCallback Work, object? State)> _queue = new();
-
-        public override void Post(SendOrPostCallback d, object? state)
-        {
-            if (!_queue.IsAddingCompleted)
-                _queue.Add((d, state));
-        }
-
-        public T Run<T>(Func<Task<T>> start, int timeoutMs)
-        {
-            T result = default!;
-            var thread = new Thread(() =>
-            {
-                SetSynchronizationContext(this);
-                var task = start();
-                task.ContinueWith(_ => _queue.CompleteAdding(), TaskScheduler.Default);
-                foreach (var (work, state) in _queue.GetConsumingEnumerable())
-                    work(state);
-                result = task.GetAwaiter().GetResult();
-            }) { IsBackground = true };
-            thread.Start();
-            Assert.True(thread.Join(timeoutMs), "the call did not return");
-            return result;
-        }
-    }
 }

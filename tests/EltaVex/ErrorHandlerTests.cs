@@ -135,24 +135,11 @@ public class ErrorHandlerTests
         Assert.IsType<InvalidOperationException>(error.InnerException);
 
         // From a UI thread, blocked in the call, a retry delay must not wait for that thread.
-        int? result = null;
-        var ui = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new BlockedThreadContext());
-            var calls = 0;
-            result = _handler.ExecuteWithRetry("ui", () => ++calls == 1 ? throw new TimeoutException() : calls, FastRetries);
-        }) { IsBackground = true };
-        ui.Start();
-        Assert.True(ui.Join(5000));
-        Assert.Equal(2, result);
+        var calls = 0;
+        Assert.Equal(2, new UiThread().Run(() => Task.FromResult(
+            _handler.ExecuteWithRetry("ui", () => ++calls == 1 ? throw new TimeoutException() : calls, FastRetries)), 5000));
 
         _handler.Dispose();
         await Assert.ThrowsAsync<ObjectDisposedException>(() => _handler.ExecuteWithRetryAsync("sync", () => Task.FromResult(0)));
-    }
-
-    /// <summary>The context of a thread that is blocked, so work posted to it never runs.</summary>
-    private sealed class BlockedThreadContext : SynchronizationContext
-    {
-        public override void Post(SendOrPostCallback d, object? state) { }
     }
 }
