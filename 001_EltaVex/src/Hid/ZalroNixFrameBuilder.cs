@@ -176,33 +176,33 @@ public class ZalroNixFrameBuilder
     
     public byte[] BuildHostReadyFrame()
     {
-        return BuildSimpleCommandFrame(0x0209);
+        return BuildSimpleCommandFrame((ushort)BuCommandIds.HostReady);
     }
     
     public byte[] BuildSetAckFrame(byte ackInterval = 0x1C)
     {
         // A zero byte precedes the interval value in the parameters.
-        return BuildSimpleCommandFrame(0x021A, new byte[] { 0x00, ackInterval });
+        return BuildSimpleCommandFrame((ushort)BuCommandIds.SetAck, new byte[] { 0x00, ackInterval });
     }
     
     public byte[] BuildSetModeFrame(byte mode = 0x1C)
     {
-        return BuildSimpleCommandFrame(0x02F4, new byte[] { 0x00, mode });
+        return BuildSimpleCommandFrame((ushort)BuCommandIds.SetAccessMode, new byte[] { 0x00, mode });
     }
     
     public byte[] BuildPingFrame()
     {
-        return BuildSimpleCommandFrame(0x02F0);
+        return BuildSimpleCommandFrame((ushort)BuCommandIds.Ping);
     }
     
     public byte[] BuildMuteAsyncFilesFrame()
     {
         // Mute and unmute share one command and differ only in the flag byte: 1 mutes, 0 unmutes.
-        return BuildSimpleCommandFrame(0x0213, new byte[] { 0x01 });
+        return BuildSimpleCommandFrame((ushort)BuCommandIds.MuteAsyncFiles, new byte[] { 0x01 });
     }
     
     public byte[] BuildUnmuteAsyncFilesFrame()
     {
-        return BuildSimpleCommandFrame(0x0213, new byte[] { 0x00 });
+        return BuildSimpleCommandFrame((ushort)BuCommandIds.MuteAsyncFiles, new byte[] { 0x00 });
     }
 }

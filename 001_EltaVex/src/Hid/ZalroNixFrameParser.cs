@@ -9,15 +9,14 @@ public class ZalroNixFrameParser
         if (frameData == null || frameData.Length < 6)
             return null;
         
-        // The first three bytes are skipped; the length byte at index 3 is read but unused.
+        // The first three bytes are skipped, and the length byte at index 3 is not used.
         var offset = 3;
         
-        var length = frameData[offset];
-        var seqByte1 = frameData[offset + 1];
-        var seqByte2 = frameData[offset + 2];
+        var commandHighByte = frameData[offset + 1];
+        var commandLowByte = frameData[offset + 2];
         
         // Bytes 4 and 5 form a big-endian key; for example 0x02, 0x1A gives 0x021A.
-        var seqId = (ushort)((seqByte1 << 8) | seqByte2);
+        var commandId = (ushort)((commandHighByte << 8) | commandLowByte);
         
         // Everything after byte 6 becomes data, including the zero padding of a fixed frame.
         var paramLength = frameData.Length - 6;
@@ -28,6 +27,6 @@ public class ZalroNixFrameParser
             Array.Copy(frameData, 6, data, 0, paramLength);
         }
         
-        return new Message(seqId, data);
+        return new Message(commandId, data);
     }
 }
