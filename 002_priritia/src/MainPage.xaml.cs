@@ -29,11 +29,11 @@ public partial class MainPage : ContentPage
     public MainPageViewModel ViewModel => _viewModel;
 
     // Cell navigation properties
-    private int _minCell = 1;
+    private int _minRow = 1;
     /// <summary>
     /// 1048576 is 2^20, the last row of a worksheet.
     /// </summary>
-    private int _maxCell = 1048576; // Excel max rows
+    private int _maxRow = 1048576; // Excel max rows
     private int _cellIndex = 1;
     private string _prevCellText = "A1";
 
@@ -177,7 +177,7 @@ public partial class MainPage : ContentPage
                                 // Disconnect and reconnect to reset USB stack
                                 await x2Commands.DisconnectAsync();
                                 await Task.Delay(2000);
-                                var success = await x2Commands.ConnectAsync();
+                                await x2Commands.ConnectAsync();
                             }
                         }
                         catch (Exception reconnectEx)
@@ -373,7 +373,7 @@ public partial class MainPage : ContentPage
         {
             if (_viewModel?.Excel != null)
             {
-                var success = await _viewModel.Excel.ConnectToExcelAsync();
+                await _viewModel.Excel.ConnectToExcelAsync();
             }
         }
         catch (Exception ex)
@@ -440,7 +440,7 @@ public partial class MainPage : ContentPage
         }
         // Rows are accepted only in 1..1048576. The regex already rejects "0" and leading zeros,
         // such as "A01". A digit run too long for int fails TryParse and counts as invalid.
-        return int.TryParse(match.Groups[2].Value, out int rowPart) && rowPart >= _minCell && rowPart <= _maxCell;
+        return int.TryParse(match.Groups[2].Value, out int rowPart) && rowPart >= _minRow && rowPart <= _maxRow;
     }
 
     private void OnCellEntryFocused(object sender, FocusEventArgs e)
@@ -616,10 +616,10 @@ public partial class MainPage : ContentPage
         {
             return cellAddress;
         }
-        // The strict "<" keeps the result at or below _maxCell. For example, B1048575 becomes
+        // The strict "<" keeps the result at or below _maxRow. For example, B1048575 becomes
         // B1048576, while B1048576 is returned as is. A row too long for int makes TryParse fail
         // and also returns the input unchanged.
-        if (int.TryParse(match.Groups[2].Value, out int rowPart) && rowPart < _maxCell)
+        if (int.TryParse(match.Groups[2].Value, out int rowPart) && rowPart < _maxRow)
         {
             var incrementedRow = rowPart + 1;
             return $"{columnPart}{incrementedRow}";
@@ -651,9 +651,9 @@ public partial class MainPage : ContentPage
         {
             return cellAddress;
         }
-        // The strict ">" keeps the row at or above _minCell. For example, A2 becomes A1, while A1
+        // The strict ">" keeps the row at or above _minRow. For example, A2 becomes A1, while A1
         // is returned unchanged.
-        if (int.TryParse(match.Groups[2].Value, out int rowPart) && rowPart > _minCell)
+        if (int.TryParse(match.Groups[2].Value, out int rowPart) && rowPart > _minRow)
         {
             var decrementedRow = rowPart - 1;
             return $"{columnPart}{decrementedRow}";

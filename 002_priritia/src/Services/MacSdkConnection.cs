@@ -45,7 +45,7 @@ namespace priritia.Services
                 }
 
                 // Find and connect to X2 device (VID: 0x24D9, PID: 0x09CE)
-                var findResult = X2NativeInterface.x2_find_device(0x24D9, 0x09CE);
+                var findResult = X2NativeInterface.x2_find_device(X2NativeInterface.Constants.X2_VENDOR_ID, X2NativeInterface.Constants.X2_PRODUCT_ID);
                 if (findResult != 0)
                 {
                     X2NativeInterface.x2_cleanup_device();
@@ -111,7 +111,7 @@ namespace priritia.Services
                 }
 
                 // Send data in 64-byte frames using C API
-                int frameSize = 64;
+                int frameSize = X2NativeInterface.Constants.FRAME_SIZE;
                 // This rounds up. For example, 130 bytes gives (130+63)/64 = 3 frames of 64, 64
                 // and 2 bytes. Empty data sends no frames and reports only 0%.
                 int totalFrames = (fileData.Length + frameSize - 1) / frameSize;
@@ -160,7 +160,7 @@ namespace priritia.Services
                 byte[] receivedData = new byte[4096];
                 // The timeout is in milliseconds, with a default of 2500. A single call returns at
                 // most 4096 bytes, so longer replies are cut to one frame's worth.
-                var timeoutValue = (int)(timeout ?? 2500L); // Default 2500ms
+                var timeoutValue = (int)(timeout ?? X2NativeInterface.Constants.DEFAULT_TIMEOUT_MS);
 
                 var receiveResult = X2NativeInterface.x2_receive_frame(receivedData, receivedData.Length, timeoutValue);
                 if (receiveResult < 0)

@@ -780,8 +780,7 @@ public class MainPageViewModel : INotifyPropertyChanged
         switch (key)
         {
             case "kvp":
-                var kvpValue = FormatValue(liveValue.Value?.Value);
-                _tubeVoltageValue = kvpValue;
+                _tubeVoltageValue = FormatValue(liveValue.Value?.Value);
                 _tubeVoltageUnit = liveValue.Value?.Unit ?? "";
                 // The fields are written on the calling thread and only the notification is queued
                 // to the main thread. Bindings read the field when the notification runs, so they
@@ -793,8 +792,7 @@ public class MainPageViewModel : INotifyPropertyChanged
                 });
                 break;
             case "dose":
-                var doseValue = FormatValue(liveValue.Value?.Value);
-                _doseValue = doseValue;
+                _doseValue = FormatValue(liveValue.Value?.Value);
                 _doseUnit = liveValue.Value?.Unit ?? "";
                 MainThread.BeginInvokeOnMainThread(() =>
                 {
@@ -1213,8 +1211,7 @@ public class MainPageViewModel : INotifyPropertyChanged
         {
             if (measuredValue.Value != null)
             {
-                var formattedValue = FormatValue(measuredValue.Value);
-                valueField = formattedValue;
+                valueField = FormatValue(measuredValue.Value);
             }
             else
             {

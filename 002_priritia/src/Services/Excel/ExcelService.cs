@@ -6,7 +6,7 @@ using priritia.Services.Interfaces;
 namespace priritia.Services.Excel;
 
 /// <summary>
-/// Refactored Excel service with specialized responsibilities.
+/// Excel service with specialized responsibilities.
 /// Acts as facade/orchestrator for connection, monitoring, and communication concerns.
 /// </summary>
 public class ExcelService : IExcelService

@@ -68,9 +68,6 @@ namespace priritia.Services.Export
                     ? await GetDeviceOrderedValuesAsync(measurement, measurementSource)
                     : measurement.Items.ToList();
 
-                // This counter is only incremented, so it has no effect on the row that is
-                // produced.
-                int exportedValueCount = 0;
                 foreach (var item in orderedItems)
                 {
                     try
@@ -96,7 +93,6 @@ namespace priritia.Services.Export
                             string formatted = FormatMeasurementValue(rawValue, measuredValue.Digits is uint digits ? (int)digits : null);
                             dataRow.Add(formatted);
                             dataRow.Add(measuredValue.Unit ?? "");
-                            exportedValueCount++;
                         }
                         else if (!string.IsNullOrEmpty(item.Error?.Name))
                         {
@@ -137,16 +133,6 @@ namespace priritia.Services.Export
                 dataRow.AddRange(settings);
 
                 rows.Add(dataRow);
-
-                try
-                {
-                    // The joined text is never used, so this block has no effect on the output.
-                    var exportRowInfo = string.Join(" | ", dataRow.Take(10)); // First 10 columns
-                }
-                catch
-                {
-                    // Ignore errors
-                }
             }
             catch (Exception ex)
             {
@@ -248,9 +234,7 @@ namespace priritia.Services.Export
                 }
 
                 // Format as "SensorSN / StickerSN" for X2 Excel compatibility
-                string formattedSerial = $"{sensorSN} / {sensorSerial}";
-
-                return formattedSerial;
+                return $"{sensorSN} / {sensorSerial}";
             }
             catch (Exception ex)
             {

@@ -63,8 +63,7 @@ namespace priritia.Services.Export
 
                         if (measuredValue?.HasValue == true && measuredValue.Value != null)
                         {
-                            var rawValue = measuredValue.Value;
-                            double value = (double)rawValue;
+                            double value = (double)measuredValue.Value;
                             string unit = measuredValue.Unit ?? "";
 
                             // Convert DoseLengthProduct for CT from Gycm to Gycm2 (Excel format)
@@ -122,8 +121,7 @@ namespace priritia.Services.Export
 
                             if (measuredValue?.HasValue == true && measuredValue.Value != null)
                             {
-                                var rawValue = measuredValue.Value;
-                                double value = (double)rawValue;
+                                double value = (double)measuredValue.Value;
                                 string unit = measuredValue.Unit ?? "";
 
                                 // Convert DoseLengthProduct for CT from Gycm to Gycm2 (Excel format)
@@ -406,11 +404,10 @@ namespace priritia.Services.Export
                     sensorSerial = allSerialNumbers.First();
                 }
 
-                // Format as "SensorSN / StickerSN" for X2 Excel compatibility
-                string formattedSerial = $"{sensorSN} / {sensorSerial}";
-                // The separator is always written, so missing serials give " / " and an exception
-                // gives an empty cell.
-                return formattedSerial;
+                // Format as "SensorSN / StickerSN" for X2 Excel compatibility. The separator is
+                // always written, so missing serials give " / " and an exception gives an empty
+                // cell.
+                return $"{sensorSN} / {sensorSerial}";
             }
             catch (Exception ex)
             {

@@ -20,7 +20,7 @@ public partial class MainPage : ContentPage
             MainThread.BeginInvokeOnMainThread(() =>
             {
                 // The clock is set once, here, and does not tick afterwards.
-                statusTime.Text = DateTime.Parse(DateTime.Now.ToString()).ToString("HH:mm");
+                statusTime.Text = DateTime.Now.ToString("HH:mm");
                 stationName.Text = "Mac";
             });
         });
