@@ -8,6 +8,7 @@ namespace X2Sdk.Devices
     using System.Text;
     using System.Threading;
     using System.Threading.Tasks;
+    using X2Sdk.Constants;
     using X2Sdk.Models;
     using X2Sdk.Translators;
     using X2Sdk.X2;
@@ -103,7 +104,7 @@ namespace X2Sdk.Devices
         /// USB product id of the device
         /// </summary>
         private const int SELVODOR_PID = 2510;
-        #endregion Public Members
+        #endregion Private Members
 
         #region Native USB calls
         [DllImport("NativeUSB.dylib")]
@@ -239,11 +240,11 @@ namespace X2Sdk.Devices
                         try
                         {
                             ProcessUSBEvents();
-                            await Task.Delay(100);  // 10Hz polling - simple and reliable
+                            await Task.Delay(UsbConstants.EventProcessingIntervalMs);  // 10Hz polling - simple and reliable
                         }
                         catch (Exception)
                         {
-                            await Task.Delay(1000);
+                            await Task.Delay(UsbConstants.ErrorRecoveryDelayMs);
                         }
                     }
                 });
@@ -362,7 +363,7 @@ namespace X2Sdk.Devices
                 // Send host ready and wait for response (on background task now)
                 await _connection.HostReadyAsync(retries: 5);
                 // The delay runs after HostReadyAsync completes and before Initialize is called.
-                await Task.Delay(500);
+                await Task.Delay(UsbConstants.DeviceReadyDelayMs);
                 await Initialize();
             }
             catch (Exception ex)
@@ -515,22 +516,22 @@ namespace X2Sdk.Devices
 
             // Highest priority: Real-time data
             if (fileName.Contains("measurement") || fileName.Contains("livevalue"))
-                return 10;
+                return FilePriorities.Measurement;
 
             // High priority: Critical device state
             if (fileName.Contains("state") || fileName.Contains("probe"))
-                return 8;
+                return FilePriorities.SensorState;
 
             // Medium priority: Configuration
             if (fileName.Contains("settings") || fileName.Contains("survey"))
-                return 6;
+                return FilePriorities.Settings;
 
             // Low priority: Actions and other files
             if (fileName.Contains("actions"))
-                return 4;
+                return FilePriorities.Actions;
 
             // Default priority
-            return 2;
+            return FilePriorities.Default;
         }
 
         /// <summary>
@@ -734,7 +735,7 @@ namespace X2Sdk.Devices
             {
                 _logger?.LogInformation("Attempting HID connection to device");
                 
-                // Step 1: Try HID connection
+                // Try HID connection
                 bool hidConnected = await _connection.ConnectAsync();
                 _logger?.LogInformation("HID connection result: {Result}", hidConnected);
 

@@ -9,6 +9,7 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.Logging;
+using X2Sdk.Constants;
 using X2Sdk.Models;
 using EltaVex.Native;
 using EltaVex.Hid;
@@ -150,14 +151,14 @@ namespace X2Sdk.X2
                     }
 
                     // Find X2 Base Unit device
-                    result = X2NativeInterface.x2_find_device(0x24D9, 0x09CE);
+                    result = X2NativeInterface.x2_find_device(X2NativeInterface.Constants.X2_VENDOR_ID, X2NativeInterface.Constants.X2_PRODUCT_ID);
                     if (result != 0)
                     {
                         throw new InvalidOperationException($"Failed to find X2 device: {result}");
                     }
 
                     // Small delay for device to enumerate (optimal from testing)
-                    await Task.Delay(1500);
+                    await Task.Delay(X2Constants.InitialConnectionDelayMs);
 
                     // Start async monitoring for DeviceReady handshake (CRITICAL: must be running)
                     await StartAsyncMonitoringAsync();
@@ -502,9 +503,9 @@ namespace X2Sdk.X2
                         var commandId = (BuCommandIds)(ushort)message.Key;
                         
                         // Any frame with a payload is accepted as an acknowledgment, not only
-                        // command 522. Only a payload-less frame with another id is reported as
+                        // DeviceReady. Only a payload-less frame with another id is reported as
                         // unexpected.
-                        if ((int)commandId == 522 || message.Data != null)
+                        if (commandId == BuCommandIds.DeviceReady || message.Data != null)
                         {
                             logger?.LogDebug("Device acknowledged mute command: {Command}", mute ? "MUTE" : "UNMUTE");
                         }
@@ -693,7 +694,7 @@ namespace X2Sdk.X2
                     // Data goes out in chunks of at most 256 bytes. A 600-byte payload is sent as
                     // 256, 256 and 88 bytes, with 10 ms pauses after each. An empty payload sends
                     // no data frames, only header and close.
-                    int currentChunkSize = Math.Min(256, data.Length - offset);
+                    int currentChunkSize = Math.Min(X2Constants.FileTransferChunkSize, data.Length - offset);
                     var dataFrame = frameBuilder.BuildWriteFileData(data, offset, currentChunkSize);
                     
                     result = X2NativeInterface.x2_send_frame(dataFrame, dataFrame.Length);
@@ -705,7 +706,7 @@ namespace X2Sdk.X2
                     offset += currentChunkSize;
 
                     // Small delay between chunks to prevent overwhelming the device
-                    await Task.Delay(10);
+                    await Task.Delay(X2Constants.FileChunkDelayMs);
                 }
 
                 // STEP 3: Send WriteFile close frame
@@ -720,7 +721,7 @@ namespace X2Sdk.X2
                 
                 // Wait for an optional acknowledgment from the device
                 var responseBuffer = new byte[1024];
-                int received = X2NativeInterface.x2_receive_frame(responseBuffer, responseBuffer.Length, 2500);
+                int received = X2NativeInterface.x2_receive_frame(responseBuffer, responseBuffer.Length, X2Constants.DefaultTimeoutMs);
                 // An acknowledgment is optional. If none arrives within 2.5 s the write is still
                 // reported as successful.
                 if (received > 0)
@@ -1430,7 +1431,7 @@ namespace X2Sdk.X2
                     if (_isHandshakeActive)
                     {
                         // Check HostReadyAck FIRST (0x20A = 522) - take precedence over concurrent sensor data
-                        if ((int)commandId == 522)
+                        if (commandId == BuCommandIds.DeviceReady)
                         {
                             // TrySetResult is used because a late duplicate reply, or a reply
                             // after the timeout, must not throw. The null check drops replies that
@@ -1440,7 +1441,7 @@ namespace X2Sdk.X2
                         }
                         
                         // Check for DeviceReady notification (command 539, data contains "Device Ready")
-                        if ((int)commandId == 539 && message.Data != null)
+                        if (commandId == BuCommandIds.DebugMessage && message.Data != null)
                         {
                             var dataString = System.Text.Encoding.ASCII.GetString(message.Data).TrimEnd('\0');
                             // The match is on a substring and ignores case, so "Device Ready",
@@ -2016,8 +2017,7 @@ namespace X2Sdk.X2
                     }
                 }
                 
-                var result = decodedContent.ToString();
-                return result;
+                return decodedContent.ToString();
             }
             catch (Exception)
             {
