@@ -1,6 +1,7 @@
 namespace X2Sdk.Devices
 {
     using Microsoft.Extensions.Logging;
+    using EltaVex.Native;
     using System;
     using System.Collections.Generic;
     using System.Linq;
@@ -98,12 +99,12 @@ namespace X2Sdk.Devices
         /// <summary>
         /// USB vendor id of the device
         /// </summary>
-        private const int SELVODOR_VID = 9433;
+        private const int SELVODOR_VID = X2NativeInterface.Constants.X2_VENDOR_ID;
 
         /// <summary>
         /// USB product id of the device
         /// </summary>
-        private const int SELVODOR_PID = 2510;
+        private const int SELVODOR_PID = X2NativeInterface.Constants.X2_PRODUCT_ID;
         #endregion Private Members
 
         #region Native USB calls

@@ -2073,7 +2073,7 @@ namespace X2Sdk.X2
         private readonly object _statsLock = new object();
         
         // CRITICAL MEMORY SAFETY: Bounded queue prevents memory leaks from USB timing conflicts
-        private const int MAX_PACKET_QUEUE = 128;
+        private const int MAX_PACKET_QUEUE = X2Constants.MaxPacketQueue;
 
         // IDisposable implementation
         private bool _disposed = false;
