@@ -36,7 +36,7 @@ public class ProcessingTests : IDisposable
 
         Assert.True(_processor.EnqueueTask(good));
         Assert.True(_processor.EnqueueTask(bad));
-        Wait.Until(() => _processor.TasksProcessed + _processor.TasksFailed == 2);
+        Wait.Until(() => completed.Count + failed.Count == 2);
 
         Assert.Equal("EltaVex-BackgroundProcessor", good.ThreadName);
         Assert.Same(good, Assert.Single(completed));
@@ -82,7 +82,7 @@ public class ProcessingTests : IDisposable
         Assert.True(queue.EnqueueFile("/probestate/probestate.xml", FileProcessingPriority.Low,
             (Action<string, CancellationToken>)((_, _) => throw new FormatException("bad xml"))));
         Assert.False(queue.EnqueueFile("", FileProcessingPriority.Normal, (Action<string, CancellationToken>)((_, _) => { })));
-        Wait.Until(() => queue.TotalFilesProcessed + queue.TotalFilesFailed == 2);
+        Wait.Until(() => processed.Count + errors.Count == 2);
 
         Assert.Equal("EltaVex-BackgroundProcessor", thread);
         var done = Assert.Single(processed);
