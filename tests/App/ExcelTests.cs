@@ -105,10 +105,18 @@ public class ExcelTests : IDisposable
         // Another workbook brings its own sheets and cell, and the bound cell changes on the main thread.
         var cellThreads = new System.Collections.Concurrent.ConcurrentQueue<bool>();
         viewModel.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(ExcelViewModel.SelectedCell)) cellThreads.Enqueue(Microsoft.Maui.ApplicationModel.MainThread.IsMainThread); };
+        var sheetEvents = new System.Collections.Concurrent.ConcurrentQueue<string?>();
+        viewModel.SheetChanged += sheetEvents.Enqueue;
         Wait.OnMainThread(() => viewModel.SelectedWorkbook = "Calibration.xlsx");
-        Wait.Until(() => Wait.OnMainThread(() => viewModel.SheetOptions.ToArray()).SequenceEqual(new[] { "Data", "Summary" }) && viewModel.SelectedCell == "A1", 10000);
+        Wait.Until(() => Wait.OnMainThread(() => viewModel.SheetOptions.ToArray()).SequenceEqual(new[] { "Data", "Summary" }) && viewModel.SelectedCell == "A1" && sheetEvents.Contains("Data"), 10000);
         Assert.Equal("Data", viewModel.SelectedSheet);
         Assert.All(cellThreads, Assert.True);
+
+        // The sheet chosen on the page stays when the monitor next reports the workbook's sheets.
+        Wait.OnMainThread(() => viewModel.SelectedSheet = "Summary");
+        _excel.Change(state => _excel.Workbook(state, "Calibration.xlsx")["sheets"]!["Added"] = new System.Text.Json.Nodes.JsonObject());
+        Wait.Until(() => Wait.OnMainThread(() => viewModel.SheetOptions.Contains("Added")), 15000);
+        Assert.Equal("Summary", viewModel.SelectedSheet);
 
         await service.DisconnectAsync();
         Assert.False(service.IsConnected);

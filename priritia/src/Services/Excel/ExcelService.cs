@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using priritia.ViewModels;
 using priritia.Controllers;
 using priritia.Services.Interfaces;
@@ -45,6 +46,7 @@ public class ExcelService : IExcelService
         _monitoringService.WorkbookListChanged += OnWorkbookListChanged;
         _monitoringService.SheetListChanged += OnSheetListChanged;
         _monitoringService.ErrorOccurred += OnMonitoringErrorOccurred;
+        _excelViewModel.PropertyChanged += OnViewModelPropertyChanged;
 
         // Both collections are bound to the UI and are only changed inside MainThread calls.
         AvailableWorkbooks = new ObservableCollection<string>();
@@ -457,6 +459,16 @@ public class ExcelService : IExcelService
                 ErrorOccurred?.Invoke($"Error handling sheet list change: {ex.Message}");
             }
         });
+    }
+
+    private void OnViewModelPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        // The sheet chosen on the page goes to the monitor, so its next sheet-list change keeps
+        // it; a null or empty sheet leaves the monitor's sheet in place, as in RefreshSheetsAsync.
+        if (e.PropertyName == nameof(ExcelViewModel.SelectedSheet) && !string.IsNullOrEmpty(_excelViewModel.SelectedSheet))
+        {
+            _monitoringService.SetCurrentSelections(_excelViewModel.SelectedWorkbook, _excelViewModel.SelectedSheet);
+        }
     }
 
     private void OnMonitoringErrorOccurred(string error)
